@@ -1,0 +1,31 @@
+namespace Devart.Data.Synchronization
+{
+  using System;
+  using System.Collections.ObjectModel;
+  using Microsoft.Synchronization.Data;
+  using Devart.Data.Synchronization.Extensions;
+
+  /// <summary>
+  /// Holds per-table provisionings and allows lookup by unquoted global name.
+  /// </summary>
+  public class SyncTableProvisioningCollection : Collection<SyncTableProvisioning>
+  {
+    public SyncTableProvisioning this[string globalTableName]
+    {
+      get
+      {
+        if (string.IsNullOrEmpty(globalTableName))
+        {
+          throw new ArgumentException("globalTableName");
+        }
+
+        // The comparison is ordinal and case-sensitive; it returns the first match or null when
+        // none matches.
+        return ExtHelper.FirstOrDefault<SyncTableProvisioning>(ExtHelper.Where<SyncTableProvisioning>(Items, p => p.UnquotedGlobalName == globalTableName));
+      }
+    }
+
+    public SyncTableProvisioningCollection() {
+    }
+  }
+}
