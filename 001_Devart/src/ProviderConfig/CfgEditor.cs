@@ -87,16 +87,18 @@ namespace ProviderConfig
 
       try
       {
-        // At least install dir, log file and short name are required. Arguments 4–7 are optional
-        // and default to null, or to a formatted product name.
+        // At least the command (/I or /U), the product name and the install dir are required.
+        // Arguments 4–7 are optional and default to null, or to a formatted product name; the
+        // eighth names the log file.
         if (args.Length < 3)
         {
           throw new NotSupportedException("Config editor needs 3 parameters.");
         }
 
-        string instDir = args[0];
-        logFile = args[1];
-        provShortName = args[2];
+        string cmd = args[0];
+        provShortName = args[1];
+        string instDir = args[2];
+        logFile = args.Length > 7 ? args[7] : null;
 
         provFileId = args.Length > 3 ? args[3] : null;
         provNamespaceSuffix = args.Length > 4 ? args[4] : null;
@@ -106,11 +108,11 @@ namespace ProviderConfig
         // Foo".
         string provName = args.Length > 6 ? args[6] : string.Format("dotConnect for {0}", provFileId);
 
-        ApplyConfig(instDir, logFile, provShortName, provFileId, provNamespaceSuffix, provClassPrefix, provName);
+        ApplyConfig(cmd, provShortName, instDir, provFileId, provNamespaceSuffix, provClassPrefix, provName);
       }
       catch (Exception ex)
       {
-          // Errors go to the log only when a non-empty third argument was given, and only if
+          // Errors go to the log only when a non-empty product name was given, and only if
           // WriteError reports success.
           bool writeToLog = ((provShortName != null) && (provShortName != String.Empty));
 
