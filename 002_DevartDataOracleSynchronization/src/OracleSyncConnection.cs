@@ -69,11 +69,11 @@ namespace Devart.Data.Oracle.Synchronization
     {
       switch (syncObjectType)
       {
-        case SyncObjectType.ScopeInfoTrigger:
+        case SyncObjectType.ScopeInfoInsertTrigger:
           return "ScopeInfoInsertTrigger";
-        case SyncObjectType.ScopeInfoClientTrigger:
+        case SyncObjectType.ScopeTemplateInsertTrigger:
           return "ScopeTemplateInsertTrigger";
-        case SyncObjectType.ScopeInfoClientSequence:
+        case SyncObjectType.ScopeTemplateSequence:
           return "seq_scopetemplate";
         case SyncObjectType.ScopeInfoSequence:
           return "seq_scopeinfo";
@@ -128,13 +128,13 @@ namespace Devart.Data.Oracle.Synchronization
       CreateObject(SyncObjectType.RowVersionTable);
       CreateObject(SyncObjectType.TimestampSequence);
       CreateObject(SyncObjectType.ScopeInfoSequence);
-      CreateObject(SyncObjectType.ScopeInfoClientSequence);
+      CreateObject(SyncObjectType.ScopeTemplateSequence);
       base.CreateStoreObjects();
 
       // These triggers are created after base.CreateStoreObjects because they fire on the scope
       // tables that it creates.
-      CreateObject(SyncObjectType.ScopeInfoTrigger);
-      CreateObject(SyncObjectType.ScopeInfoClientTrigger);
+      CreateObject(SyncObjectType.ScopeInfoInsertTrigger);
+      CreateObject(SyncObjectType.ScopeTemplateInsertTrigger);
     }
 
     public override void DropStoreObjects()
@@ -143,13 +143,13 @@ namespace Devart.Data.Oracle.Synchronization
       // last once nothing refers to them.
       DropObject(SyncObjectType.RowVersionTable);
 
-      DropObject(SyncObjectType.ScopeInfoTrigger);
-      DropObject(SyncObjectType.ScopeInfoClientTrigger);
+      DropObject(SyncObjectType.ScopeInfoInsertTrigger);
+      DropObject(SyncObjectType.ScopeTemplateInsertTrigger);
 
       base.DropStoreObjects();
 
       DropSequence(GetFullName(SyncObjectType.TimestampSequence));
-      DropSequence(GetFullName(SyncObjectType.ScopeInfoClientSequence));
+      DropSequence(GetFullName(SyncObjectType.ScopeTemplateSequence));
       DropSequence(GetFullName(SyncObjectType.ScopeInfoSequence));
     }
 
@@ -162,29 +162,29 @@ namespace Devart.Data.Oracle.Synchronization
     {
       switch (type)
       {
-        case SyncObjectType.TableTrackingTimestampTrigger:
-          // The timestamp trigger template needs the scope info table name, so it is substituted
-          // here instead of using the caller's parameters.
+        case SyncObjectType.UpdateScopeInfoProcedure:
+          // The update-scope-info procedure template needs the scope info table name, so it is
+          // substituted here instead of using the caller's parameters.
           base.CreateObject(type, name, new
           {
             ScopeInfoTable = GetFullName(SyncObjectType.ScopeInfoTable)
           });
           return;
-        case SyncObjectType.ScopeInfoTrigger:
+        case SyncObjectType.ScopeInfoInsertTrigger:
           base.CreateObject(type, name, new
           {
             Sequence = GetObjectName(null, null, GetNameTemplate(SyncObjectType.ScopeInfoSequence)),
             ScopeInfoTable = GetFullName(SyncObjectType.ScopeInfoTable)
           });
           return;
-        case SyncObjectType.ScopeInfoClientTrigger:
+        case SyncObjectType.ScopeTemplateInsertTrigger:
           base.CreateObject(type, name, new
           {
-            Sequence = GetObjectName(null, null, GetNameTemplate(SyncObjectType.ScopeInfoClientSequence)),
-            ScopeInfoClientTable = GetFullName(SyncObjectType.ScopeInfoClientTable)
+            Sequence = GetObjectName(null, null, GetNameTemplate(SyncObjectType.ScopeTemplateSequence)),
+            ScopeInfoClientTable = GetFullName(SyncObjectType.ScopeTemplatesTable)
           });
           return;
-        case SyncObjectType.PeerKeySequence:
+        case SyncObjectType.GetNewTimestampProcedure:
           base.CreateObject(type, name, new
           {
             Sequence = GetObjectName(null, null, GetNameTemplate(SyncObjectType.TimestampSequence)),
@@ -321,7 +321,7 @@ namespace Devart.Data.Oracle.Synchronization
         string commandText = string.Format(
             "INSERT INTO {2} (config_id, config_data, scope_status) VALUES({0}, {1}, 'P')",
                                             EscapeGuid(configId),
-                                              ":p1", GetFullName(SyncObjectType.ScopeConfig));
+                                              ":p1", GetFullName(SyncObjectType.ScopeConfigTable));
         DbParameter[] parameters = new OracleParameter[] { new OracleParameter("p1", OracleDbType.Clob) { Value = data } };
         ExecuteCommandWithParams(commandText, parameters);
       }

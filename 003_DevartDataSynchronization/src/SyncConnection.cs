@@ -23,6 +23,7 @@ namespace Devart.Data.Synchronization
     private StringBuilder sb = new StringBuilder(300);
     private int commandTimeout;
     private int connectionCounter;
+    private bool connectionOpened;
     private StringBuilder scriptBuilder = new StringBuilder(1000);
     protected bool IsScriptRecording;
     
@@ -525,22 +526,29 @@ namespace Devart.Data.Synchronization
 
     /// <summary>
     /// Only a closed connection is opened, so calling this while already open, or inside a
-    /// Begin/End pair, is harmless.
+    /// Begin/End pair, is harmless. A connection that was already open is the caller's.
     /// </summary>
     private void OpenConnection()
     {
       if (DbConnection.State == ConnectionState.Closed)
+      {
         DbConnection.Open();
+        connectionOpened = true;
+      }
     }
 
     /// <summary>
-    /// Closes only when no Begin/End pair is outstanding. This lets the single-shot helpers below
-    /// run inside a BeginConnection block without closing the connection under the caller.
+    /// Closes only a connection that OpenConnection opened, and only when no Begin/End pair is
+    /// outstanding. This lets the single-shot helpers below run inside a BeginConnection block,
+    /// or on a connection the caller opened, without closing it under the caller.
     /// </summary>
     private void CloseConnection()
     {
-      if (connectionCounter == 0)
+      if (connectionCounter == 0 && connectionOpened)
+      {
         DbConnection.Close();
+        connectionOpened = false;
+      }
     }
 
     /// <summary>

@@ -267,7 +267,7 @@ namespace Devart.Data.Synchronization
     /// built with a null schema, while the tracking table and procedures use ObjectSchema.
     /// </summary>
     internal SyncProviderAdapterConfiguration GetAdapterConfig() {
-      Extensions.Func<SyncObjectType, string> GetObjectName = (syncObjectType) => this.syncConnection.GetObjectName(syncObjectType, this.table.UnquotedLocalName, ObjectSchema, ObjectPrefix);
+      Func<SyncObjectType, string> GetObjectName = (syncObjectType) => this.syncConnection.GetObjectName(syncObjectType, this.table.UnquotedLocalName, ObjectSchema, ObjectPrefix);
 
       var result = new SyncProviderAdapterConfiguration();
 
@@ -390,7 +390,7 @@ namespace Devart.Data.Synchronization
     internal bool NeedCreateObject(string name, DatabaseObjectType objectType, DbSyncCreationOption creationOpetion) {
       string objectName = Enum.GetName(typeof(DatabaseObjectType), objectType);
 
-      Extensions.Func<string, bool> exists = null;
+      Func<string, bool> exists = null;
       switch (objectType) {
       case DatabaseObjectType.Table: exists = this.syncConnection.TableExists; break;
       case DatabaseObjectType.Trigger: exists = this.syncConnection.TriggerExists; break;

@@ -256,8 +256,8 @@ namespace Samples.Geometry
             oraDataAdapter.Fill(dataSet, "DEMO_GEOMETRY");
 
             // The grid is bound again so that it shows the table that was just filled.
-            dataGrid.DataMember = "DEMO_GEOMETRY";
             dataGrid.DataSource = dataSet;
+            dataGrid.DataMember = "DEMO_GEOMETRY";
 
             UpdateShowPicture();
         }

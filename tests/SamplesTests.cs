@@ -1,0 +1,182 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Devart.Data.Oracle;
+using Samples;
+using Samples.Geometry;
+using Xunit;
+
+namespace Backend.Tests
+{
+  /// <summary>
+  /// The samples program's jobs, each from its start form on a new data file.
+  /// </summary>
+  public class SamplesTests : IDisposable
+  {
+    readonly MainForm form = new MainForm();
+
+    public SamplesTests()
+    {
+      Get<TextBox>(form, "tbConnection").Text = TestData.NewConnectionString();
+      form.Show();
+    }
+
+    public void Dispose()
+    {
+      foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+        f.Close();
+      form.Dispose();
+      Connection.Close();
+    }
+
+    static T Get<T>(object o, string field) =>
+      (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+    static void Click(object o, string button) => Get<Button>(o, button).PerformClick();
+
+    OracleConnection Connection => Get<OracleConnection>(form, "connection");
+
+    object Scalar(string sql) => new OracleCommand(sql, Connection).ExecuteScalar();
+
+    T Select<T>(int index, bool connect = true) where T : BaseDemoControl
+    {
+      Get<ListBox>(form, "lbDemos").SelectedIndex = index;
+      if (connect)
+        Click(form, "btConnect");
+      Application.DoEvents();
+      return (T)Get<Panel>(form, "pnControl").Controls[0];
+    }
+
+    [Fact]
+    public void StartListsTheDemosAndShowsEach()
+    {
+      Click(form, "btConnect");
+      Assert.Equal(ConnectionState.Open, Connection.State);
+      ListBox list = Get<ListBox>(form, "lbDemos");
+      Assert.Equal(new[] { "PlSqlTable", "Queue", "Pipe", "Geometry" }, list.Items.Cast<Demo>().Select(d => d.Name));
+      Type[] types = { typeof(PlSqlTableDemoControl), typeof(QueueDemoControl), typeof(PipeDemoControl), typeof(GeometryDemoControl) };
+      for (int i = 0; i < types.Length; i++)
+      {
+        list.SelectedIndex = i;
+        Assert.IsType(types[i], Get<Panel>(form, "pnControl").Controls.Cast<Control>().Single());
+        Assert.Equal(((Demo)list.Items[i]).DescriptionFull, Get<TextBox>(form, "tbDescription").Text);
+        Assert.Equal(i == 1, Get<PictureBox>(form, "pbImage").Image != null);
+      }
+      Click(form, "btDisconnect");
+      Assert.Equal(ConnectionState.Closed, Connection.State);
+      Assert.Equal("Disconnected", Get<StatusBar>(form, "statusBar").Text);
+    }
+
+    [Fact]
+    public void PlSqlTableFillsClearsUpdatesAndExecutes()
+    {
+      PlSqlTableDemoControl control = Select<PlSqlTableDemoControl>(0);
+      DataGrid grid = Get<DataGrid>(control, "dataGrid");
+      TextBox names = Get<TextBox>(control, "tbDname");
+      Click(control, "btFill");
+      DataSet dataSet = Get<DataSet>(control, "dataSet");
+      Assert.Equal("Table", grid.DataMember);
+      Assert.Equal(Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEPT")), dataSet.Tables["Table"].Rows.Count);
+      Assert.Equal(string.Concat(dataSet.Tables["Table"].Rows.Cast<DataRow>().Select(r => r["DNAME"] + "\r\n")), names.Text);
+
+      grid[0, 1] = "LAW";
+      grid.BindingContext[dataSet, "Table"].EndCurrentEdit();
+      Click(control, "btUpdate");
+      Assert.Equal("LAW", Scalar("SELECT DNAME FROM DEPT WHERE DEPTNO = " + dataSet.Tables["Table"].Rows[0]["DEPTNO"]));
+
+      Click(control, "btClear");
+      Assert.Equal("", names.Text);
+      Assert.Empty(((DataSet)grid.DataSource).Tables);
+
+      Click(control, "btFill");
+      OracleException refused = Assert.Throws<OracleException>(() => Click(control, "btExecute"));
+      Assert.Contains("PL/SQL", refused.Message);
+      Assert.Equal(names.Lines.Take(Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEPT"))),
+        (string[])Get<OracleCommand>(control, "oraUpdateCommand").Parameters["NameArr"].Value);
+    }
+
+    [Fact]
+    public void QueueCreatesTheTypeAndDequeuesInOrder()
+    {
+      QueueDemoControl control = Select<QueueDemoControl>(1);
+      TextBox log = Get<TextBox>(control, "tbLog");
+      Assert.Throws<OracleException>(() => Click(control, "btEnqueue"));
+      Click(form, "btCreate");
+      foreach (string[] message in new[] { new[] { "ann", "first" }, new[] { "bob", "second" } })
+      {
+        Get<TextBox>(control, "tbNickname").Text = message[0];
+        Get<TextBox>(control, "tbText").Text = message[1];
+        Click(control, "btEnqueue");
+      }
+      Click(control, "btDequeue");
+      Click(control, "btDequeue");
+      Assert.Equal("ann: first\r\nbob: second\r\n", log.Text);
+      Click(control, "btDequeue");
+      Assert.Contains("25228", log.Lines[2]);
+    }
+
+    [Fact]
+    public void PipeSendsAndReceivesFromTheEmpGrid()
+    {
+      PipeDemoControl control = Select<PipeDemoControl>(2, false);
+      DataGrid grid = Get<DataGrid>(control, "dgEmp");
+      TextBox log = Get<TextBox>(control, "tbLog");
+      Click(form, "btConnect");
+      DataTable emp = (DataTable)grid.DataSource;
+      Assert.Equal(Convert.ToInt32(Scalar("SELECT COUNT(*) FROM EMP")), emp.Rows.Count);
+
+      grid.CurrentCell = new DataGridCell(1, emp.Columns["ENAME"].Ordinal);
+      Click(control, "btSend");
+      Click(control, "btRecieve");
+      Assert.Equal(emp.Rows[1]["ENAME"] + " \r\n", log.Text);
+
+      Click(control, "btSendRow");
+      Click(control, "btRecieve");
+      string row = string.Concat(emp.Rows[1].ItemArray.Select(v => (v is DBNull ? "0" : v is DateTime d ? d.ToString("d") : v.ToString()) + " "));
+      Assert.Equal(emp.Rows[1]["ENAME"] + " \r\n" + row + "\r\n", log.Text);
+
+      Stopwatch wait = Stopwatch.StartNew();
+      Click(control, "btRecieve");
+      Assert.True(wait.Elapsed.TotalSeconds >= 4.5);
+      Assert.EndsWith(row + "\r\n\r\n", log.Text);
+      Click(control, "btClear");
+      Assert.Equal("", log.Text);
+    }
+
+    [Fact]
+    public void GeometrySavesADrawnRectangleAndShowsAll()
+    {
+      GeometryDemoControl control = Select<GeometryDemoControl>(3);
+      Click(form, "btCreate");
+      Click(control, "btFill");
+      int rows = Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEMO_GEOMETRY"));
+      Assert.Equal(rows, Get<DataSet>(control, "dataSet").Tables["DEMO_GEOMETRY"].Rows.Count);
+      Assert.Equal("DEMO_GEOMETRY", Get<DataGrid>(control, "dataGrid").DataMember);
+
+      ShowFigure picture = Get<ShowFigure>(control, "showPicture");
+      picture.Refresh();
+      Get<MenuItem>(picture, "menuItem3").PerformClick();
+      MethodInfo mouseDown = typeof(ShowFigure).GetMethod("ShowPicture_MouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+      mouseDown.Invoke(picture, new object[] { picture, new MouseEventArgs(MouseButtons.Left, 1, picture.Width / 4, picture.Height / 4, 0) });
+      mouseDown.Invoke(picture, new object[] { picture, new MouseEventArgs(MouseButtons.Left, 1, picture.Width / 2, picture.Height / 2, 0) });
+      SdoGeometry drawn = picture.Figure;
+      Assert.Equal(2003m, drawn.SdoGType);
+      Assert.Equal(new[] { 1003m, 3m }, drawn.SdoElemInfo.Skip(drawn.SdoElemInfo.Length - 2));
+      Click(control, "btUpdate");
+
+      Click(control, "btClear");
+      Assert.Equal("Result cleared", Get<StatusBar>(form, "statusBar").Text);
+      Assert.False(picture.Visible);
+      Click(control, "btFill");
+      Assert.True(picture.Visible);
+      Assert.Equal(drawn.SdoElemInfo, picture.Figure.SdoElemInfo);
+      Assert.Equal(drawn.SdoOrdinate, picture.Figure.SdoOrdinate);
+
+      Click(control, "btShow");
+      Assert.Equal(rows, Application.OpenForms.OfType<ShowFigureForm>().Count());
+    }
+  }
+}
