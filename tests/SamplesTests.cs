@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Devart.Data.Oracle;
+using CrystalDecisions.Windows.Forms;
 using Samples;
+using Samples.Crystal;
 using Samples.Geometry;
 using Xunit;
 
@@ -92,10 +95,23 @@ namespace Backend.Tests
       Assert.Empty(((DataSet)grid.DataSource).Tables);
 
       Click(control, "btFill");
-      OracleException refused = Assert.Throws<OracleException>(() => Click(control, "btExecute"));
-      Assert.Contains("PL/SQL", refused.Message);
-      Assert.Equal(names.Lines.Take(Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEPT"))),
-        (string[])Get<OracleCommand>(control, "oraUpdateCommand").Parameters["NameArr"].Value);
+      names.Lines = new[] { "BOOKS", "LAB", "SHOP", "DOCKS" };
+      Click(control, "btExecute");
+      List<string> dept = new List<string>();
+      using (OracleDataReader reader = new OracleCommand("SELECT DNAME FROM DEPT ORDER BY DEPTNO", Connection).ExecuteReader())
+        while (reader.Read())
+          dept.Add(reader.GetString(0));
+      Assert.Equal(names.Lines, dept);
+    }
+
+    [Fact]
+    public void ViewerShowsTheCachedReportsSections()
+    {
+      CrystalReportViewer viewer = new CrystalReportViewer { ReportSource = new CachedCrystalReport() };
+      CrystalReport report = Assert.IsType<CrystalReport>(viewer.Report);
+      Assert.Equal(new[] { "Section1", "Section2", "Section6", "Section3", "Section7", "Section4", "Section5" },
+        report.ReportDefinition.Sections.Select(s => s.Name));
+      Assert.Same(report.ReportDefinition.Sections[2], report.Section6);
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 // Stand-in of the Oracle server, over SQLite: one SQLite file is one server. Tables, queries, DML
 // and transactions run in SQLite after a small translation of Oracle's syntax; what SQLite has no
 // statement for (sequences, procedures, functions, triggers, types) lives in a catalog table in the
-// same file, kept but never run. Pipes and queues live in memory, one set per file.
+// same file, kept but never run. Of PL/SQL, an anonymous block runs when it holds only DECLAREs of
+// scalar variables, assignments, FOR loops over a query and INSERT, UPDATE or DELETE (RunBlock).
+// Pipes and queues live in memory, one set per file.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -112,7 +114,95 @@ namespace Devart.Data.Oracle
 
     static OracleException NoPlSql()
     {
-      return new OracleException(0, "The Oracle server stand-in runs no PL/SQL: anonymous blocks (BEGIN or DECLARE) are not executed.");
+      return new OracleException(0, "The Oracle server stand-in runs PL/SQL blocks of DECLAREs of scalar variables, assignments, " +
+        "FOR loops over a query, and INSERT, UPDATE and DELETE only.");
+    }
+
+    /// <summary>
+    /// Runs an anonymous block: DECLARE name type; ... BEGIN statements END. Its variables, the
+    /// fields of a FOR loop's record and :name(i), element i (from 1) of an array parameter, are
+    /// bound values in its statements; an expression is evaluated as SELECT expression FROM DUAL.
+    /// </summary>
+    OracleDataReader RunBlock(OracleConnection connection, Tokens t, OracleParameterCollection parameters, CommandBehavior behavior)
+    {
+      var scope = new Dictionary<string, object>();
+      int i = t.Next(-1);
+      if (t.Word(i) == "DECLARE")
+        for (i = t.Next(i); i < t.End && t.Word(i) != "BEGIN"; i = t.Next(i))
+        {
+          int k = t.Next(t.Next(i));
+          if (t[k].Text == "(")
+            k = t.Next(t.Matching(k));
+          if (t[i].Kind != 'w' || t[t.Next(i)].Kind != 'w' || t[k].Text != ";")
+            throw NoPlSql();
+          scope[Tokens.Name(t[i])] = DBNull.Value;
+          i = k;
+        }
+      if (t.Word(i) != "BEGIN" || t.Word(t.End - 1) != "END")
+        throw NoPlSql();
+      RunStatements(connection, t, t.Next(i), t.End - 1, parameters, scope);
+      return new OracleDataReader(connection, null, behavior);
+    }
+
+    void RunStatements(OracleConnection connection, Tokens t, int start, int end, OracleParameterCollection parameters, Dictionary<string, object> scope)
+    {
+      for (int i = start; i < end; i = t.Next(i))
+      {
+        string word = t.Word(i);
+        if (word == "FOR")
+        {
+          // FOR record IN (query) LOOP statements END LOOP;
+          string record = Tokens.Name(t[t.Next(i)]);
+          int open = t.Next(t.Next(t.Next(i)));
+          if (t.Word(t.Next(t.Next(i))) != "IN" || t[open].Text != "(")
+            throw NoPlSql();
+          int close = t.Matching(open), loop = t.Next(close), last = loop;
+          for (int depth = 1; depth > 0 && last < end; )
+          {
+            last = t.Next(last);
+            if (t.Word(last) == "LOOP")
+              depth += t.Word(t.Previous(last)) == "END" ? -1 : 1;
+          }
+          if (t.Word(loop) != "LOOP" || last >= end || t[t.Next(last)].Text != ";")
+            throw NoPlSql();
+          var query = new Statement(this, connection, parameters, scope) { RowLimit = int.MaxValue };
+          var rows = new List<Dictionary<string, object>>();
+          using (var reader = query.Open(query.Translate(t, open + 1, close), CommandBehavior.Default))
+            while (rows.Count < query.RowLimit && reader.Read())
+              rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(c => record + "." + reader.GetName(c).ToUpperInvariant(), reader.GetValue));
+          foreach (var row in rows)
+          {
+            foreach (var field in row)
+              scope[field.Key] = field.Value;
+            RunStatements(connection, t, t.Next(loop), t.Previous(last), parameters, scope);
+          }
+          i = t.Next(last);
+          continue;
+        }
+        int semicolon = i;
+        while (semicolon < end && t[semicolon].Text != ";")
+          semicolon = t.Next(semicolon);
+        if (semicolon >= end)
+          throw NoPlSql();
+        int assign = t.Next(i);
+        if (scope.ContainsKey(Tokens.Name(t[i])) && t[assign].Text == ":" && t[t.Next(assign)].Text == "=")
+          scope[Tokens.Name(t[i])] = Evaluate(connection, t, t.Next(t.Next(assign)), semicolon, parameters, scope);
+        else if (word == "INSERT" || word == "UPDATE" || word == "DELETE")
+        {
+          var statement = new Statement(this, connection, parameters, scope);
+          statement.Open(statement.Translate(t, i, semicolon), CommandBehavior.Default).Close();
+        }
+        else
+          throw NoPlSql();
+        i = semicolon;
+      }
+    }
+
+    object Evaluate(OracleConnection connection, Tokens t, int start, int end, OracleParameterCollection parameters, Dictionary<string, object> scope)
+    {
+      var statement = new Statement(this, connection, parameters, scope);
+      using (var reader = statement.Open("SELECT " + statement.Translate(t, start, end) + " FROM DUAL", CommandBehavior.Default))
+        return reader.Read() ? reader.GetValue(0) : DBNull.Value;
     }
 
     OracleDataReader Run(OracleConnection connection, string text, OracleParameterCollection parameters, CommandBehavior behavior)
@@ -126,7 +216,7 @@ namespace Devart.Data.Oracle
       var statement = new Statement(this, connection, parameters);
 
       if (first == "BEGIN" || first == "DECLARE")
-        throw NoPlSql();
+        return RunBlock(connection, t, parameters, behavior);
 
       if (first == "CREATE")
       {
@@ -217,21 +307,29 @@ namespace Devart.Data.Oracle
       return statement.Open(statement.Translate(t, 0, t.End), behavior);
     }
 
-    /// <summary>One statement's translation to SQLite: its bound parameters and sequence values.</summary>
+    /// <summary>
+    /// One statement's translation to SQLite: its bound parameters and sequence values, and in a
+    /// block its variables (scope: NAME and RECORD.FIELD).
+    /// </summary>
     sealed class Statement
     {
       readonly OracleServer server;
       readonly OracleConnection connection;
       readonly OracleParameterCollection parameters;
+      readonly Dictionary<string, object> scope;
       readonly List<SqliteParameter> binds = new List<SqliteParameter>();
       readonly Dictionary<string, string> names = new Dictionary<string, string>();
 
-      internal Statement(OracleServer server, OracleConnection connection, OracleParameterCollection parameters)
+      internal Statement(OracleServer server, OracleConnection connection, OracleParameterCollection parameters, Dictionary<string, object> scope = null)
       {
         this.server = server;
         this.connection = connection;
         this.parameters = parameters;
+        this.scope = scope;
       }
+
+      /// <summary>Set, a block's query takes ROWNUM &lt;= n and lowers this to n: the rows to read.</summary>
+      internal int? RowLimit;
 
       string Bind(string key, Func<object> value)
       {
@@ -261,6 +359,18 @@ namespace Devart.Data.Oracle
             if (index < 0)
               throw new OracleException(1008, "not all variables bound");
             OracleParameter parameter = parameters[index];
+            int open = t.Next(i);
+            if (scope != null && open < end && t[open].Text == "(")
+            {
+              int close = t.Matching(open);
+              var array = parameter.Value as Array;
+              int element = Convert.ToInt32(server.Evaluate(connection, t, open + 1, close, parameters, scope), CultureInfo.InvariantCulture);
+              if (array == null || element < 1 || element > array.Length)
+                throw new OracleException(1403, "no data found");
+              sql.Append(Bind(":" + token.Text.ToUpperInvariant() + "(" + element + ")", () => OracleType.ToSqlite(array.GetValue(element - 1))));
+              i = close;
+              continue;
+            }
             sql.Append(Bind(":" + token.Text.ToUpperInvariant(), () => OracleType.ToSqlite(parameter.Direction == ParameterDirection.Output ? null : parameter.Value)));
             continue;
           }
@@ -270,6 +380,19 @@ namespace Devart.Data.Oracle
             continue;
           }
           int dot = t.Next(i);
+          string variable = Tokens.Name(token);
+          int variableEnd = i;
+          if (dot < end && t[dot].Text == "." && scope != null && scope.ContainsKey(variable + "." + Tokens.Name(t[t.Next(dot)])))
+          {
+            variableEnd = t.Next(dot);
+            variable += "." + Tokens.Name(t[variableEnd]);
+          }
+          if (scope != null && scope.ContainsKey(variable))
+          {
+            sql.Append(Bind(variable, () => OracleType.ToSqlite(scope[variable])));
+            i = variableEnd;
+            continue;
+          }
           if (dot < end && t[dot].Text == ".")
           {
             int after = t.Next(dot);
@@ -300,6 +423,12 @@ namespace Devart.Data.Oracle
             sql.Append("(strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime'))");
           else if (word == "NVL")
             sql.Append("IFNULL");
+          else if (word == "ROWNUM" && RowLimit != null && t[next].Text == "<" && t[t.Next(next)].Text == "=" && t[t.Next(t.Next(next))].Kind == 'n')
+          {
+            i = t.Next(t.Next(next));
+            RowLimit = Math.Min(RowLimit.Value, (int)t.Number(i));
+            sql.Append("1 = 1");
+          }
           else if ((word == "DATE" || word == "TIMESTAMP") && next < end && t[next].Kind == 's')
             i = next - 1;
           else if ((word == "CHAR" || word == "BYTE") && previous >= 0 && t[previous].Kind == 'n' && next < end && t[next].Text == ")")
