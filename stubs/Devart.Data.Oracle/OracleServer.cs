@@ -380,18 +380,22 @@ namespace Devart.Data.Oracle
             continue;
           }
           int dot = t.Next(i);
-          string variable = Tokens.Name(token);
-          int variableEnd = i;
-          if (dot < end && t[dot].Text == "." && scope != null && scope.ContainsKey(variable + "." + Tokens.Name(t[t.Next(dot)])))
+          if (scope != null)
           {
-            variableEnd = t.Next(dot);
-            variable += "." + Tokens.Name(t[variableEnd]);
-          }
-          if (scope != null && scope.ContainsKey(variable))
-          {
-            sql.Append(Bind(variable, () => OracleType.ToSqlite(scope[variable])));
-            i = variableEnd;
-            continue;
+            // A block's variable, or record.field of a FOR loop's record.
+            string variable = Tokens.Name(token);
+            int variableEnd = i;
+            if (dot < end && t[dot].Text == "." && scope.ContainsKey(variable + "." + Tokens.Name(t[t.Next(dot)])))
+            {
+              variableEnd = t.Next(dot);
+              variable += "." + Tokens.Name(t[variableEnd]);
+            }
+            if (scope.ContainsKey(variable))
+            {
+              sql.Append(Bind(variable, () => OracleType.ToSqlite(scope[variable])));
+              i = variableEnd;
+              continue;
+            }
           }
           if (dot < end && t[dot].Text == ".")
           {
