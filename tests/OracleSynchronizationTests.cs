@@ -26,6 +26,8 @@ namespace Backend.Tests
         Assert.Equal(new[] { "NUMBER", "VARCHAR2", "VARCHAR2" }, dept.Columns.Select(col => col.Type));
         Assert.Equal(new[] { "DEPTNO" }, dept.PkColumns.Select(col => col.UnquotedName));
         Assert.False(dept.Columns[0].IsNullable);
+        // A name with its schema finds the key in that schema.
+        Assert.Equal(new[] { "DEPTNO" }, OracleSyncDescriptionBuilder.GetDescriptionForTable("SCOTT.DEPT", c).PkColumns.Select(col => col.UnquotedName));
 
         var some = OracleSyncDescriptionBuilder.GetDescriptionForTable("DEPT", new Collection<string> { "LOC", "DEPTNO" }, c);
         Assert.Equal(new[] { "DEPTNO", "LOC" }, some.Columns.Select(col => col.UnquotedName));
@@ -108,6 +110,21 @@ namespace Backend.Tests
         scope.Apply();
         Assert.True(scope.ScopeExists("dept10"));
         Assert.Contains("filter_deptno", (string)Scalar(c, "SELECT parameter_data FROM \"scope_parameters\" WHERE sync_scope_name = 'dept10'"));
+      }
+    }
+
+    [Fact]
+    public void ATemplateScriptsItsFilterColumnsIntoAnExistingTrackingTable()
+    {
+      using (var c = new OracleConnection(TestData.NewConnectionString()))
+      {
+        Provision(c, "emps", "EMP").Apply();
+        var template = Template(c, "emp_by_dept_and_job");
+        template.Tables[0].AddFilterColumn("JOB");
+        // The stand-in has no UPDATE with a column list, so the statements are read from the script.
+        string script = template.Script();
+        Assert.Contains("ALTER TABLE \"SCOTT\".\"EMP_tracking\" ADD ( \"DEPTNO\" ", script);
+        Assert.Contains(" NULL, \"JOB\" ", script);
       }
     }
 

@@ -79,6 +79,13 @@ namespace Backend.Tests
         Execute(connection, "CREATE TABLE \"schemainfo\" (schema_major_version NUMBER(10), schema_minor_version NUMBER(10), schema_extended_info VARCHAR2(100))");
         Execute(connection, "INSERT INTO \"schemainfo\" VALUES (:p0, :p1, :p2)", 3, 0, "");
         Assert.Contains("runtime version (2.1) does not match the provisioned schema version (3.0)", Assert.Throws<DbVersionException>(describe).Message);
+
+        // Scripting stops at the same check and leaves the connection as it found it.
+        var scope = new DbSyncScopeDescription("emp");
+        scope.Tables.Add(OracleSyncDescriptionBuilder.GetDescriptionForTable("EMP", connection));
+        connection.Close();
+        Assert.Throws<DbVersionException>(() => new OracleSyncScopeProvisioning(connection, scope).Script());
+        Assert.Equal(ConnectionState.Closed, connection.State);
       }
     }
 
@@ -138,6 +145,23 @@ namespace Backend.Tests
         fromTemplate.PopulateFromTemplate("emp_20", "emp_by_dept");
         Assert.Contains("must define values for each of the FilterParameters", Assert.Throws<DbProvisioningException>(() => fromTemplate.Apply()).Message);
         Assert.False(fromTemplate.ScopeExists("emp_20"));
+      }
+    }
+
+    [Fact]
+    public void ApplyIsRefusedWhileTheSameScopeIsBeingProvisioned()
+    {
+      using (var connection = new OracleConnection(TestData.NewConnectionString()))
+      {
+        Func<OracleSyncScopeProvisioning> depts = () =>
+        {
+          var description = new DbSyncScopeDescription("depts");
+          description.Tables.Add(OracleSyncDescriptionBuilder.GetDescriptionForTable("DEPT", connection));
+          return new OracleSyncScopeProvisioning(connection, description);
+        };
+        depts().Apply();
+        Execute(connection, "UPDATE \"scopeconfig\" SET scope_status = 'P'");
+        Assert.Contains("currently being provisioned", Assert.Throws<DbProvisioningException>(() => depts().Apply()).Message);
       }
     }
 

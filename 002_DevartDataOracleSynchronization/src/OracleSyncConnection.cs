@@ -252,8 +252,9 @@ namespace Devart.Data.Oracle.Synchronization
 
         for (int i = 0; i < newFilterColumns.Count(); i++)
         {
-          // The column definitions are joined with no separator, so this statement is only valid
-          // when exactly one column is added.
+          // The column definitions are separated by commas.
+          if (i > 0)
+            cmdText.Append(", ");
           cmdText.Append(GetColumnDefinition(newFilterColumns.ElementAt(i)));
         }
         cmdText.Append(")");
@@ -416,19 +417,21 @@ namespace Devart.Data.Oracle.Synchronization
 
         using (DbCommand cmd = DbConnection.CreateCommand())
         {
-          // LIKE means the wildcards _ and % in tableName act as wildcards. The subquery does not
-          // join on owner, so constraints with the same name in other schemas can also match.
-          cmd.CommandText = @"Select column_name FROM ALL_CONS_COLUMNS WHERE CONSTRAINT_NAME IN ( SELECT CONSTRAINT_NAME FROM ALL_CONSTRAINTS where CONSTRAINT_TYPE = 'P' ) and OWNER=:owner and table_name LIKE :table_name ORDER BY POSITION ";
+          // The table name is matched exactly, and the primary key constraint must belong to the
+          // same owner.
+          cmd.CommandText = @"Select column_name FROM ALL_CONS_COLUMNS WHERE CONSTRAINT_NAME IN ( SELECT CONSTRAINT_NAME FROM ALL_CONSTRAINTS where CONSTRAINT_TYPE = 'P' and OWNER=:owner ) and OWNER=:owner and table_name = :table_name ORDER BY POSITION ";
+
+          // The owner is the schema that is part of tableName, or DefaultSchema without one.
+          string[] schemaAndTable = GetTableConstraints(tableName);
 
           DbParameter ownerParameter = cmd.CreateParameter();
           ownerParameter.ParameterName = "owner";
-          // The owner is always DefaultSchema, so a schema that is part of tableName is not used.
-          ownerParameter.Value = (object)DefaultSchema ?? DBNull.Value;
+          ownerParameter.Value = (object)schemaAndTable[0] ?? DBNull.Value;
           cmd.Parameters.Add(ownerParameter);
 
           DbParameter tableParameter = cmd.CreateParameter();
           tableParameter.ParameterName = "table_name";
-          tableParameter.Value = (object)tableName ?? DBNull.Value;
+          tableParameter.Value = (object)schemaAndTable[1] ?? DBNull.Value;
           cmd.Parameters.Add(tableParameter);
 
           using (DbDataReader reader = cmd.ExecuteReader())

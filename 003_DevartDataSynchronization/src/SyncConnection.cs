@@ -456,16 +456,26 @@ namespace Devart.Data.Synchronization
     #region Private Methods
 
     /// <summary>
-    /// With checkForAScope set, this counts scope config rows joined to the scope info rows for the
-    /// given scope name. Without it, this counts all configs with status 'P'. A 2.0 schema or an
+    /// With checkForAScope set, this counts the scope config rows with status 'P' of the scope info
+    /// rows for the given scope name. Without it, this counts all configs with status 'P'. A 2.0 schema or an
     /// unprovisioned database always gives false.
     /// </summary>
     private bool IsScopeProvisioning(string scopeName, bool checkForAScope)
     {
       BeginConnection();
       // BeginConnection is taken before the schema read so the connection stays open across the
-      // nested calls. Both return paths below must balance it with exactly one EndConnection.
-      var schemaInfo = GetSyncSchemaInfo();
+      // nested calls. Every path below, a failed schema read too, balances it with exactly one
+      // EndConnection.
+      DbSyncSchemaInfo schemaInfo;
+      try
+      {
+        schemaInfo = GetSyncSchemaInfo();
+      }
+      catch
+      {
+        EndConnection();
+        throw;
+      }
       if (schemaInfo.IsProvisioned && !schemaInfo.Equals(new DbSyncSchemaInfo(2, 0, "")))
       {
         try
@@ -498,7 +508,7 @@ namespace Devart.Data.Synchronization
 
     private string GetIsProvisioningCommandText(string scopeName)
     {
-      return string.Format("SELECT COUNT(*) FROM {0} sc JOIN {1} si ON sc.config_id = si.scope_id WHERE si.scope_name = {2}",
+      return string.Format("SELECT COUNT(*) FROM {0} sc JOIN {1} si ON sc.config_id = si.scope_config_id WHERE si.scope_name = {2} AND sc.scope_status = 'P'",
         GetFullName(SyncObjectType.ScopeConfigTable), GetFullName(SyncObjectType.ScopeInfoTable), EscapeString(scopeName));
     }
 

@@ -90,11 +90,11 @@ namespace Devart.Data.Synchronization
 			syncConnection.BeginConnection();
 
 			DbTransaction trans = null;
-			// The cache is read before the transaction starts, so it shows the configurations that
-			// existed when the call began.
-			BuildConfigurationsCache();
 			try
 			{
+				// The cache is read before the transaction starts, so it shows the configurations that
+				// existed when the call began.
+				BuildConfigurationsCache();
 				if (string.IsNullOrEmpty(scopeName))
 					throw new ArgumentException("scopeName");
 
@@ -238,10 +238,10 @@ namespace Devart.Data.Synchronization
 				throw new ArgumentException("templateName");
 			syncConnection.BeginConnection();
 
-			BuildConfigurationsCache();
 			DbTransaction trans = null;
 			try
 			{
+				BuildConfigurationsCache();
 				SyncTracer.Info("----- Deprovisioning Template '{0}' on Database '{1}' -----", templateName,
 				                        syncConnection.DisplayDatabaseName);
 
@@ -302,9 +302,9 @@ namespace Devart.Data.Synchronization
 			// is dropped before the store-wide objects.
 			syncConnection.BeginConnection();
 			DbTransaction trans = null;
-			BuildConfigurationsCache();
 			try
 			{
+				BuildConfigurationsCache();
 				SyncTracer.Info("----- Deprovisioning sync objects on Database '{0}' -----", syncConnection.DisplayDatabaseName);
 
 				syncConnection.VerifyRuntimeAndSchemaVersionsMatch(true);

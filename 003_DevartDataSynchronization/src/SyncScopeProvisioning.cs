@@ -188,18 +188,18 @@ namespace Devart.Data.Synchronization
         {
             syncConnection.BeginConnection();
             // Recording starts before anything runs, so the returned Script holds every statement
-            // Provision issues, and recording is always ended in the inner finally even when
-            // Provision throws.
+            // Provision issues, and recording is always ended in the inner finally even when the
+            // version check or Provision throws.
             syncConnection.BeginScriptRecording();
             
             try
             {
                 SyncTracer.Info("----- Scripting Creation of {2} '{0}' on Database '{1}' -----", ScopeName, syncConnection.DisplayDatabaseName, provisioningType.ToString());
                 
-                syncConnection.VerifyRuntimeAndSchemaVersionsMatch(false);
-
                 try
                 {
+                    syncConnection.VerifyRuntimeAndSchemaVersionsMatch(false);
+
                     Provision(provisioningType);
                     // The script is read before the finally ends recording and closes the
                     // connection.
@@ -467,10 +467,12 @@ namespace Devart.Data.Synchronization
         {
             syncConnection.BeginConnection();
 
-            DbTransaction trans = syncConnection.DbConnection.BeginTransaction(IsolationLevel.ReadCommitted);
+            DbTransaction trans = null;
 
             try
             {
+                trans = syncConnection.DbConnection.BeginTransaction(IsolationLevel.ReadCommitted);
+
                 // Create all of the store objects only if we have either a Template
                 // provisioning or a regular provisioning with a null templateConfigId.
 
