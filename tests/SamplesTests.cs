@@ -95,6 +95,10 @@ namespace Backend.Tests
       Assert.Empty(((DataSet)grid.DataSource).Tables);
 
       Click(control, "btFill");
+      // Fewer lines than dept's rows send nothing.
+      names.Lines = new[] { "BOOKS" };
+      Click(control, "btExecute");
+      Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEPT WHERE DNAME = 'BOOKS'")));
       names.Lines = new[] { "BOOKS", "LAB", "SHOP", "DOCKS" };
       Click(control, "btExecute");
       List<string> dept = new List<string>();
@@ -140,6 +144,9 @@ namespace Backend.Tests
       PipeDemoControl control = Select<PipeDemoControl>(2, false);
       DataGrid grid = Get<DataGrid>(control, "dgEmp");
       TextBox log = Get<TextBox>(control, "tbLog");
+      // Without rows there is nothing to send.
+      Click(control, "btSend");
+      Click(control, "btSendRow");
       Click(form, "btConnect");
       DataTable emp = (DataTable)grid.DataSource;
       Assert.Equal(Convert.ToInt32(Scalar("SELECT COUNT(*) FROM EMP")), emp.Rows.Count);
@@ -175,12 +182,12 @@ namespace Backend.Tests
       ShowFigure picture = Get<ShowFigure>(control, "showPicture");
       picture.Refresh();
       Get<MenuItem>(picture, "menuItem3").PerformClick();
-      MethodInfo mouseDown = typeof(ShowFigure).GetMethod("ShowPicture_MouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
-      mouseDown.Invoke(picture, new object[] { picture, new MouseEventArgs(MouseButtons.Left, 1, picture.Width / 4, picture.Height / 4, 0) });
-      mouseDown.Invoke(picture, new object[] { picture, new MouseEventArgs(MouseButtons.Left, 1, picture.Width / 2, picture.Height / 2, 0) });
+      MouseDown(picture, picture.Width / 4, picture.Height / 4);
+      MouseDown(picture, picture.Width / 2, picture.Height / 2);
       SdoGeometry drawn = picture.Figure;
-      Assert.Equal(2003m, drawn.SdoGType);
-      Assert.Equal(new[] { 1003m, 3m }, drawn.SdoElemInfo.Skip(drawn.SdoElemInfo.Length - 2));
+      // The row's empty geometry holds a point, so the rectangle makes a collection.
+      Assert.Equal(2004m, drawn.SdoGType);
+      Assert.Equal(new[] { 1m, 1m, 1m, 3m, 1003m, 3m }, drawn.SdoElemInfo);
       Click(control, "btUpdate");
 
       Click(control, "btClear");
@@ -191,8 +198,61 @@ namespace Backend.Tests
       Assert.Equal(drawn.SdoElemInfo, picture.Figure.SdoElemInfo);
       Assert.Equal(drawn.SdoOrdinate, picture.Figure.SdoOrdinate);
 
+      // A modified picture saved on leaving its row goes to that row.
+      Get<MenuItem>(picture, "menuItem1").PerformClick();
+      MouseDown(picture, picture.Width / 3, picture.Height / 3);
+      Timer answer = new Timer { Interval = 100 };
+      answer.Tick += (s, e) =>
+      {
+        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+        {
+          answer.Stop();
+          f.DialogResult = DialogResult.Yes;
+        }
+      };
+      answer.Start();
+      Get<DataGrid>(control, "dataGrid").CurrentRowIndex = 1;
+      Assert.Equal(1m, Convert.ToDecimal(Scalar("SELECT ID FROM DEMO_GEOMETRY WHERE GEOMETRY_OBJECT IS NOT NULL")));
+      Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM DEMO_GEOMETRY WHERE ID = 2 AND GEOMETRY_OBJECT IS NOT NULL")));
+
       Click(control, "btShow");
       Assert.Equal(rows, Application.OpenForms.OfType<ShowFigureForm>().Count());
+    }
+
+    [Fact]
+    public void FiguresKeepTheCallersGeometryAndStayValidWhenAdded()
+    {
+      // A compound polygon: a line and an arc.
+      decimal[] compound = { 1, 1005, 2, 1, 2, 1, 3, 2, 2 };
+      SdoGeometry given = new SdoGeometry(2003m, 0m, null, (decimal[])compound.Clone(), new decimal[] { 1, 1, 5, 1, 3, 5, 1, 1 });
+      ShowFigureForm window = new ShowFigureForm(given);
+      window.Show();
+      ShowFigure picture = Get<ShowFigure>(window, "showPicture1");
+      picture.Refresh();
+      Assert.Equal(compound, given.SdoElemInfo);
+      Assert.Equal(compound, picture.Figure.SdoElemInfo);
+
+      // A line beside the polygon makes a collection.
+      Get<MenuItem>(picture, "menuItem2").PerformClick();
+      MouseDown(picture, 100, 100);
+      MouseDown(picture, 150, 120);
+      Assert.Equal(2004m, picture.Figure.SdoGType);
+
+      // The ellipse's middle point lies halfway up the dragged box.
+      Get<MenuItem>(picture, "menuItem4").PerformClick();
+      MouseDown(picture, 100, 100);
+      MouseDown(picture, 160, 160);
+      decimal[] ellipse = picture.Figure.SdoOrdinate.Skip(picture.Figure.SdoOrdinate.Length - 6).ToArray();
+      Assert.Equal(ellipse[1] + ellipse[5], 2 * ellipse[3], 10);
+
+      Get<MenuItem>(picture, "menuItem8").PerformClick();
+      Assert.Null(picture.Figure);
+    }
+
+    static void MouseDown(ShowFigure picture, int x, int y)
+    {
+      typeof(ShowFigure).GetMethod("ShowPicture_MouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+        .Invoke(picture, new object[] { picture, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
     }
   }
 }

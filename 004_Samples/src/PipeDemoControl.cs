@@ -291,8 +291,8 @@ namespace Samples
 
 		private void btSend_Click(object sender, System.EventArgs e)
 		{
-			// Nothing is sent when there is no current row or the table is empty.
-			if (dgEmp.CurrentRowIndex >= 0 && dgEmp.CurrentRowIndex < dataSet.Tables[0].Rows.Count)
+			// Nothing is sent when there is no table, no current row or the table is empty.
+			if (dataSet.Tables.Count != 0 && dgEmp.CurrentRowIndex >= 0 && dgEmp.CurrentRowIndex < dataSet.Tables[0].Rows.Count)
 			{
 				DataGridCell cell = dgEmp.CurrentCell;
 				// Get the column type
@@ -318,7 +318,7 @@ namespace Samples
 				}
 				else if(columnType == typeof(Double))		// NUMBER
 				{
-					pipeMsg = new OraclePipeMessage(value, OracleDbType.Int32);
+					pipeMsg = new OraclePipeMessage(value, OracleDbType.Double);
 				}
 				else if(columnType == typeof(string))	// VARCHAR2
 				{
@@ -337,6 +337,10 @@ namespace Samples
 		/// </summary>
 		private void btSendRow_Click(object sender, System.EventArgs e)
 		{
+			// Nothing is sent when there is no table, no current row or the table is empty.
+			if (dataSet.Tables.Count == 0 || dgEmp.CurrentRowIndex < 0 || dgEmp.CurrentRowIndex >= dataSet.Tables[0].Rows.Count)
+				return;
+
 			OraclePipeMessageCollection pipeMsgCol = new OraclePipeMessageCollection();
 
 			DataRow row = dataSet.Tables[0].Rows[dgEmp.CurrentCell.RowNumber];
@@ -364,7 +368,7 @@ namespace Samples
 				}
 				else if(columnType == typeof(Double))		// NUMBER
 				{
-					pipeMsg = new OraclePipeMessage(value, OracleDbType.Int32);
+					pipeMsg = new OraclePipeMessage(value, OracleDbType.Double);
 				}
 				else if(columnType == typeof(string))	// VARCHAR2
 				{

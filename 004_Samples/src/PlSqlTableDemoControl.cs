@@ -247,8 +247,8 @@ namespace Samples
 
 		/// <summary>
 		/// Passes the text lines as the NameArr array. The PL/SQL block gives element i to the i-th
-		/// department in DeptNo order, for at most 10 rows. The text box must hold at least as many
-		/// lines as dept has rows.
+		/// department in DeptNo order, for at most 10 rows. Nothing is sent unless the text box holds
+		/// at least as many lines as dept has rows.
 		/// </summary>
 		private void btExecute_Click(object sender, EventArgs e)
 		{
@@ -261,6 +261,9 @@ namespace Samples
 			{
 				rowCount = Convert.ToInt32(command.ExecuteScalar());
 			}
+			// Fewer lines than rows send nothing as well.
+			if (tbDname.Lines.Length < rowCount)
+				return;
 
 			// Create array.
 			string[] newNameArr = new string[rowCount];

@@ -325,6 +325,13 @@ namespace Samples.Geometry
 
         private void btShow_Click(object sender, System.EventArgs e)
         {
+            if (oraCommand.Connection.State != ConnectionState.Open)
+            {
+                MessageBox.Show(@"Connection must be opened.", @"Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+
             OracleCommand CMD = new OracleCommand("SELECT * FROM DEMO_GEOMETRY", this.oraCommand.Connection);
 
             GeometryCollection gc = GeometryHelpers.ReadGeometryCollection(CMD, "GEOMETRY_OBJECT");
@@ -351,8 +358,10 @@ namespace Samples.Geometry
                     this.btUpdate_Click(null, null);
                 }
                 else this.showPicture.Modified = false;
-            // Opens the connection before the newly selected row is read.
-            this.oraCommand.Connection.Open();
+            // Opens the connection, unless it is open already, before the newly selected row is
+            // read.
+            if (this.oraCommand.Connection.State != ConnectionState.Open)
+                this.oraCommand.Connection.Open();
             this.UpdateShowPicture();
         }
 
@@ -370,7 +379,8 @@ namespace Samples.Geometry
             this.showPicture.Modified = false;
             DataTable dataTable = dataSet.Tables["DEMO_GEOMETRY"];
             // The current row is read before Update so that its ID is the one the geometry is
-            // written to.
+            // written to. Called on a change of selection (no sender), the current row is already
+            // the new one, so the geometry goes to curID, the row whose picture was shown.
             DataRowView currentRowView = (DataRowView)this.BindingContext[dataSet, "DEMO_GEOMETRY"].Current;
             // Grid edits are saved first through the command builder, and the geometry is then
             // written with its own UPDATE keyed by the same ID. The current row's ID must be
@@ -378,7 +388,7 @@ namespace Samples.Geometry
             oraDataAdapter.Update(dataSet, "DEMO_GEOMETRY");
 
             GeometryHelpers.UpdateDataBase(this.showPicture.Figure, oraCommand.Connection,
-                "DEMO_GEOMETRY", "GEOMETRY_OBJECT", (decimal)currentRowView["ID"]);
+                "DEMO_GEOMETRY", "GEOMETRY_OBJECT", sender == null ? curID : (decimal)currentRowView["ID"]);
         }
     }
     #endregion
@@ -428,7 +438,7 @@ namespace Samples.Geometry
 
         public  static SdoGeometry ReadGeometryObject(OracleObject obj)
         {
-            // A null geometry gives a default SdoGeometry whose point is Point3D.Empty, not null,
+            // A null geometry gives a default SdoGeometry whose point is at the origin, not null,
             // with GType 0 and empty arrays.
             if (obj.IsNull) return new SdoGeometry();
             

@@ -49,8 +49,8 @@ namespace Samples.Geometry
         }
 
         /// <summary>
-        /// This is a single shared instance. Every SdoGeometry built with the default constructor
-        /// refers to it, so changing its coordinates changes all of them.
+        /// This is a single shared instance, so changing its coordinates changes it for every
+        /// holder.
         /// </summary>
         public static Point3D Empty=new Point3D(0m,0m,0m);
 

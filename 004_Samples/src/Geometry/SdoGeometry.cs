@@ -21,7 +21,7 @@ namespace Samples.Geometry
             // All default instances share this zero-length array.
             this.sdoElemInfo = emptyDecimalArray;
             this.sdoOrdinate = emptyDecimalArray;
-			this.sdoPoint = Point3D.Empty;
+			this.sdoPoint = new Point3D();
 		}
 
 		/// <summary>

@@ -174,6 +174,8 @@ namespace Samples.Geometry
 		private void ShowPicture_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
 		{
 			graphics = e.Graphics;
+			if (pen != null)
+				pen.Dispose();
 			pen = new Pen(Color.Black, 1);
 
 			DrawSystemCoordinate(graphics);
@@ -190,6 +192,7 @@ namespace Samples.Geometry
 				case 1:
 				case 2:
 				case 3:
+				case 4:
 					// SdoElemInfo is read in triplets of ordinate offset, element type and
 					// interpretation.
 					for(int i = 0; i < figure.SdoElemInfo.Length/3; i++)
@@ -398,6 +401,9 @@ namespace Samples.Geometry
 				graphics.DrawLine(p, 15, pt.Y, 25, pt.Y);
 				graphics.DrawString(i.ToString(), f, b, 0, pt.Y - 7);
 			}
+			p.Dispose();
+			f.Dispose();
+			b.Dispose();
 		}
 
 		private void Clear_Click(object sender, System.EventArgs e)
@@ -502,7 +508,7 @@ namespace Samples.Geometry
 							operation = AddFigureOperation.None;
 							// Stores bottom-center, right-middle and top-center points of the
 							// dragged box, the order DrawCircle reads.
-							data = new decimal[6] {(mouseX - 20 + (e.X - mouseX)/2)/scaleX, (Height - 20 - e.Y)/scaleY, (e.X - 20)/scaleX, (Height - 20 - (e.Y - mouseY)/2)/scaleY, (mouseX - 20 + (e.X - mouseX)/2)/scaleX, (Height - 20 - mouseY)/scaleY};
+							data = new decimal[6] {(mouseX - 20 + (e.X - mouseX)/2)/scaleX, (Height - 20 - e.Y)/scaleY, (e.X - 20)/scaleX, (Height - 20 - mouseY - (e.Y - mouseY)/2)/scaleY, (mouseX - 20 + (e.X - mouseX)/2)/scaleX, (Height - 20 - mouseY)/scaleY};
 							SaveFigure(2003, 1003, 4, data, false);
 						}
 						else
@@ -623,7 +629,8 @@ namespace Samples.Geometry
 				//polygon, not polygons
 				if (figure.SdoElemInfo.Length == 0 && figure.SdoOrdinate.Length == 0 && figure.SdoPoint != null)
 				{
-					figure.SdoGType = gtype;
+					// The point and the new element make a collection.
+					figure.SdoGType = 2004;
 					figure.SdoSrid = 0;
 
 					Point3D point = figure.SdoPoint;
@@ -666,6 +673,9 @@ namespace Samples.Geometry
 						if (bPol)
 							isPolinom = true;
 					}
+					// An element of another kind makes the figure a collection.
+					if (figure.SdoGType != gtype)
+						figure.SdoGType = 2004;
 					//append new element to SDO_ORDINATE
 					int OrdinateOldSize = figure.SdoOrdinate.Length;
 					decimal[] newOrdinate = new decimal[OrdinateOldSize + count];
@@ -705,19 +715,25 @@ namespace Samples.Geometry
 		{
 			get
 			{
-				// Returns a copy with one-based offsets so the control's own zero-based data is
-				// left unchanged.
+				// Returns a copy with one-based offsets, and sub-elements of compound polygons back
+				// at type 2, so the control's own data is left unchanged. No figure gives null.
+				if (figure == null)
+					return null;
 				SdoGeometry result = new SdoGeometry(figure);
 
 				for (int i = 0; i < result.SdoElemInfo.Length/3; i++)
 				{
                     result.SdoElemInfo[0 + i * 3] += 1;
+					if (result.SdoElemInfo[1 + i * 3] == 1005 || result.SdoElemInfo[1 + i * 3] == 2005)
+						for (int k = i + 1; k < i + (int)result.SdoElemInfo[2 + i * 3] + 1; k++)
+							result.SdoElemInfo[1 + k * 3] = 2;
 				}
 				return result;
 			}
 			set
 			{
-				figure = value;
+				// The control keeps its own copy, so the caller's geometry is left unchanged.
+				figure = value == null ? null : new SdoGeometry(value);
 				// Converts to zero-based offsets and rewrites the subtypes of compound
 				// sub-elements (to 2 or 1003) so Paint can draw them with the ordinary cases.
 				if (value != null && figure.SdoElemInfo.Length != 0)
@@ -729,12 +745,12 @@ namespace Samples.Geometry
 						switch((int)ElemInfo[offset + 1])
 						{
 							case 4:
-								for(int j = (int)i+1; j < (int)ElemInfo[offset + 2] + 1; j++)
+								for(int j = (int)i+1; j < i + (int)ElemInfo[offset + 2] + 1; j++)
 									ElemInfo[1 + j*3] = 2;
 								break;
 							case 1005:
 							case 2005:
-								for(int k = (int)i+1; k < (int)ElemInfo[offset + 2] + 1; k++)
+								for(int k = (int)i+1; k < i + (int)ElemInfo[offset + 2] + 1; k++)
 									ElemInfo[1 + k*3] = 1003;
 								break;
 						}
