@@ -457,28 +457,19 @@ namespace Devart.Data.Synchronization
 
     /// <summary>
     /// With checkForAScope set, this counts the scope config rows with status 'P' of the scope info
-    /// rows for the given scope name. Without it, this counts all configs with status 'P'. A 2.0 schema or an
-    /// unprovisioned database always gives false.
+    /// rows for the given scope name. Without it, this counts all configs with status 'P'. A 2.0
+    /// schema or an unprovisioned database always gives false.
     /// </summary>
     private bool IsScopeProvisioning(string scopeName, bool checkForAScope)
     {
       BeginConnection();
       // BeginConnection is taken before the schema read so the connection stays open across the
-      // nested calls. Every path below, a failed schema read too, balances it with exactly one
-      // EndConnection.
-      DbSyncSchemaInfo schemaInfo;
+      // nested calls. The finally balances it with exactly one EndConnection on every path, a
+      // failed schema read too.
       try
       {
-        schemaInfo = GetSyncSchemaInfo();
-      }
-      catch
-      {
-        EndConnection();
-        throw;
-      }
-      if (schemaInfo.IsProvisioned && !schemaInfo.Equals(new DbSyncSchemaInfo(2, 0, "")))
-      {
-        try
+        var schemaInfo = GetSyncSchemaInfo();
+        if (schemaInfo.IsProvisioned && !schemaInfo.Equals(new DbSyncSchemaInfo(2, 0, "")))
         {
           // A provisioned database may still lack the scope config table. In that case no scope
           // can be in the middle of provisioning.
@@ -492,13 +483,12 @@ namespace Devart.Data.Synchronization
             return Convert.ToInt32(checkProvisionCmd.ExecuteScalar()) > 0;
           }
         }
-        finally
-        {
-          EndConnection();
-        }
+        return false;
       }
-      EndConnection();
-      return false;
+      finally
+      {
+        EndConnection();
+      }
     }
 
     private string GetIsProvisioningCommandText()
