@@ -289,10 +289,17 @@ namespace Samples
 			tbLog.Clear();
 		}
 
+		/// <summary>
+		/// False when there is no table, no current row or the table is empty; nothing is sent then.
+		/// </summary>
+		private bool HasCurrentRow
+		{
+			get { return dataSet.Tables.Count != 0 && dgEmp.CurrentRowIndex >= 0 && dgEmp.CurrentRowIndex < dataSet.Tables[0].Rows.Count; }
+		}
+
 		private void btSend_Click(object sender, System.EventArgs e)
 		{
-			// Nothing is sent when there is no table, no current row or the table is empty.
-			if (dataSet.Tables.Count != 0 && dgEmp.CurrentRowIndex >= 0 && dgEmp.CurrentRowIndex < dataSet.Tables[0].Rows.Count)
+			if (HasCurrentRow)
 			{
 				DataGridCell cell = dgEmp.CurrentCell;
 				// Get the column type
@@ -337,8 +344,7 @@ namespace Samples
 		/// </summary>
 		private void btSendRow_Click(object sender, System.EventArgs e)
 		{
-			// Nothing is sent when there is no table, no current row or the table is empty.
-			if (dataSet.Tables.Count == 0 || dgEmp.CurrentRowIndex < 0 || dgEmp.CurrentRowIndex >= dataSet.Tables[0].Rows.Count)
+			if (!HasCurrentRow)
 				return;
 
 			OraclePipeMessageCollection pipeMsgCol = new OraclePipeMessageCollection();
