@@ -1,4 +1,4 @@
-// Stand-in of the report engine's document classes, for the report classes of 004_Samples (src/Crystal).
+// Stand-in of the report engine's document classes, for the report classes in Samples/Crystal.
 // A report is an embedded resource of the report class's assembly; the stand-in reads one section name
 // a line from it and renders nothing.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in of the report engine's shared and report source types, for the report classes of 004_Samples (src/Crystal).
+// Stand-in of the report engine's shared and report source types, for the report classes in Samples/Crystal.
 using System;
 using CrystalDecisions.CrystalReports.Engine;
 

@@ -1,4 +1,4 @@
-// Stand-in of the report engine's Windows Forms viewer, for the report example of 004_Samples.
+// Stand-in of the report engine's Windows Forms viewer, for the report example of Samples.
 // It draws one band a section with the section's name.
 using System.Drawing;
 using System.Windows.Forms;
