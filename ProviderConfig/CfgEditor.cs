@@ -80,7 +80,7 @@ namespace ProviderConfig
     private static void Main(string[] args)
     {
       string logFile = null;
-      string provShortName = null;
+      string provName = null;
       string provFileId = null;
       string provNamespaceSuffix = null;
       string provClassPrefix = null;
@@ -96,7 +96,7 @@ namespace ProviderConfig
         }
 
         string cmd = args[0];
-        provShortName = args[1];
+        provName = args[1];
         string instDir = args[2];
         logFile = args.Length > 7 ? args[7] : null;
 
@@ -106,18 +106,18 @@ namespace ProviderConfig
 
         // Example: with a fourth argument "Foo" and no seventh, the name becomes "dotConnect for
         // Foo".
-        string provName = args.Length > 6 ? args[6] : string.Format("dotConnect for {0}", provFileId);
+        string provShortName = args.Length > 6 ? args[6] : string.Format("dotConnect for {0}", provFileId);
 
-        ApplyConfig(cmd, provShortName, instDir, provFileId, provNamespaceSuffix, provClassPrefix, provName);
+        ApplyConfig(cmd, provName, instDir, provFileId, provNamespaceSuffix, provClassPrefix, provShortName);
       }
       catch (Exception ex)
       {
           // Errors go to the log only when a non-empty product name was given, and only if
           // WriteError reports success.
-          bool writeToLog = ((provShortName != null) && (provShortName != String.Empty));
+          bool writeToLog = ((provName != null) && (provName != String.Empty));
 
           if (writeToLog)
-              writeToLog = CustomActionUtils.WriteError(provShortName, "ProviderConfig", ex);
+              writeToLog = CustomActionUtils.WriteError(provName, "ProviderConfig", ex);
 
           CustomActionUtils.ShowMessage("Exception message: " + ex.Message, writeToLog, logFile);
       }
@@ -416,17 +416,17 @@ namespace ProviderConfig
     /// <summary>
     /// Same 64-bit-then-32-bit order as EditConfig. Each file is opened and saved on its own.
     /// </summary>
-    private static void EditConfigWebProviders(string cmd, string type, string provName, string provNamespacePreffix, string provPreffix, string invName, bool isWeb40)
+    private static void EditConfigWebProviders(string cmd, string type, string provName, string provNamespacePrefix, string provPrefix, string invName, bool isWeb40)
     {
       Configuration machineConfig = ConfigurationManager.OpenMachineConfiguration();
 
-      EditConfigWebProviders(cmd, type, provName, provNamespacePreffix, provPreffix, invName, machineConfig, isWeb40);
+      EditConfigWebProviders(cmd, type, provName, provNamespacePrefix, provPrefix, invName, machineConfig, isWeb40);
 
       machineConfig = GetMachineConfig32(machineConfig.FilePath);
 
       if (machineConfig != null)
       {
-        EditConfigWebProviders(cmd, type, provName, provNamespacePreffix, provPreffix, invName, machineConfig, isWeb40);
+        EditConfigWebProviders(cmd, type, provName, provNamespacePrefix, provPrefix, invName, machineConfig, isWeb40);
       }
     }
 
@@ -457,10 +457,10 @@ namespace ProviderConfig
       return false;
     }
 
-    private static void EditConfigWebProviders(string cmd, string type, string provName, string provNamespacePreffix, string provPreffix, string invName, Configuration machineConfig, bool isWeb40)
+    private static void EditConfigWebProviders(string cmd, string type, string provName, string provNamespacePrefix, string provPrefix, string invName, Configuration machineConfig, bool isWeb40)
     {
         string[] sections;
-        string[] sectionPreffixes;
+        string[] providerNameFormats;
         string[] regNodes;
 
         // The classic set has membership, profile and role. The extended set used for the NET4 web
@@ -468,17 +468,17 @@ namespace ProviderConfig
         if (!isWeb40)
         {
             sections = new string[] { "membership", "profile", "roleManager" };
-            sectionPreffixes = new string[] { "AspNet{0}MembershipProvider", "AspNet{0}ProfileProvider", "AspNet{0}RoleProvider" };
+            providerNameFormats = new string[] { "AspNet{0}MembershipProvider", "AspNet{0}ProfileProvider", "AspNet{0}RoleProvider" };
             regNodes = new string[] { REG_MEMBERSHIP, REG_PROFILE, REG_ROLE };
         }
         else
         {
             sections = new string[] { "membership", "roleManager" };
-            sectionPreffixes = new string[] { "{0}ExtendedMembershipProvider", "{0}ExtendedRoleProvider" };
+            providerNameFormats = new string[] { "{0}ExtendedMembershipProvider", "{0}ExtendedRoleProvider" };
             regNodes = new string[] { REG_MEMBERSHIP_EXTENDED, REG_ROLE_EXTENDED };
         }
 
-      bool flag = false;
+      bool needToSave = false;
 
       ConfigurationSectionGroup sectionGroup = machineConfig.GetSectionGroup("system.web");
       if (sectionGroup != null)
@@ -486,18 +486,18 @@ namespace ProviderConfig
           for (int i = 0; i < sections.Length; i++)
           {
               string sectionName = sections[i];
-              string prodName = String.Format(sectionPreffixes[i], provPreffix);
+              string providerName = String.Format(providerNameFormats[i], provPrefix);
               // Placeholders: {0} class prefix, {1} assembly full name, {2} product name, {3}
               // namespace part. For example, PgSql with PostgreSql gives type
               // "Devart.Data.PostgreSql.Web.Providers.PgSqlMembershipProvider, <full name>" and
               // connectionStringName "PgSqlServices".
-              string provRegText = String.Format(regNodes[i], provPreffix, type, provName, provNamespacePreffix);
+              string provRegText = String.Format(regNodes[i], provPrefix, type, provName, provNamespacePrefix);
 
               ConfigurationSection section = sectionGroup.Sections[sectionName];
               // The key is the provider name, e.g. "AspNetPgSqlMembershipProvider", so the classic
               // and extended entries never collide.
               if (section != null)
-                  flag |= AddNodeToSection(cmd, provRegText, section, sectionName, "providers", "name", prodName);
+                  needToSave |= AddNodeToSection(cmd, provRegText, section, sectionName, "providers", "name", providerName);
           }
       }
 
@@ -505,8 +505,7 @@ namespace ProviderConfig
       {
         // Adds the "<prefix>Services" connection string that the providers reference. Its value is
         // only a placeholder text, so the user must supply a real one.
-        bool add = AddConnectionString(machineConfig.ConnectionStrings.ConnectionStrings, provPreffix + "Services", DEFAULT_CONNECTION_STRING, invName);
-        flag |= add;
+        needToSave |= AddConnectionString(machineConfig.ConnectionStrings.ConnectionStrings, provPrefix + "Services", DEFAULT_CONNECTION_STRING, invName);
       }
       else
       {
@@ -514,12 +513,11 @@ namespace ProviderConfig
         // already throws for such commands.
         if (CustomActionUtils.CompareInvariant(CMD_UNINSTALL, cmd, true) == 0)
         {
-          bool remove = RemoveConnectionString(machineConfig.ConnectionStrings.ConnectionStrings, provPreffix + "Services", DEFAULT_CONNECTION_STRING, invName);
-          flag |= remove;
+          needToSave |= RemoveConnectionString(machineConfig.ConnectionStrings.ConnectionStrings, provPrefix + "Services", DEFAULT_CONNECTION_STRING, invName);
         }
       }
       // Save.
-      if (flag)
+      if (needToSave)
       {
         machineConfig.Save();
       }
@@ -541,18 +539,18 @@ namespace ProviderConfig
     {
       // Null means the section has no recognizable provider list. Install then builds a new list,
       // and uninstall does nothing.
-      XmlNode systemData = GetProviderNode(section, sectionName, sectionListName);
+      XmlNode providerNode = GetProviderNode(section, sectionName, sectionListName);
 
       if (CustomActionUtils.CompareInvariant(CMD_INSTALL, cmd, true) == 0)
       {
         bool needToAdd = true;
 
         // Check whether the node already exists.
-        if (systemData != null)
+        if (providerNode != null)
         {
-          for (int i = 0; i < systemData.ChildNodes.Count; i++)
+          for (int i = 0; i < providerNode.ChildNodes.Count; i++)
           {
-            XmlElement node = systemData.ChildNodes[i] as XmlElement;
+            XmlElement node = providerNode.ChildNodes[i] as XmlElement;
             // Checking if it is an appropriate node.
             if (node != null && node.HasAttribute(keyAttributeName) && node.GetAttribute(keyAttributeName).ToUpper() == keyAttributeValue.ToUpper())
             {
@@ -567,15 +565,15 @@ namespace ProviderConfig
         {
           // Add a new node.
           string rawXml = null;
-          if (systemData != null)
+          if (providerNode != null)
           {
               // The text is parsed as XML here, so a malformed registration string throws before
               // anything is saved.
-              systemData.InnerXml += regText;
+              providerNode.InnerXml += regText;
 
               // Only the list element is swapped inside the raw section XML. Other attributes and
               // children of the section stay as they were.
-              rawXml = ReplaceSection(sectionListName, section.SectionInformation.GetRawXml(), systemData.OuterXml);
+              rawXml = ReplaceSection(sectionListName, section.SectionInformation.GetRawXml(), providerNode.OuterXml);
           }
           else
           {
@@ -592,18 +590,18 @@ namespace ProviderConfig
       else if (CustomActionUtils.CompareInvariant(CMD_UNINSTALL, cmd, true) == 0)
       {
         // Uninstall.
-        if (systemData != null)
+        if (providerNode != null)
         {
           bool removed = false;
           // i is advanced only when nothing was removed, because RemoveChild shifts the following
           // nodes down one place. Every matching duplicate is removed.
-          for (int i = 0; i < systemData.ChildNodes.Count;)
+          for (int i = 0; i < providerNode.ChildNodes.Count;)
           {
-            XmlElement node = systemData.ChildNodes[i] as XmlElement;
+            XmlElement node = providerNode.ChildNodes[i] as XmlElement;
             // Remove the matching node.
             if (node != null && node.HasAttribute(keyAttributeName) && node.GetAttribute(keyAttributeName).ToUpper() == keyAttributeValue.ToUpper())
             {
-              systemData.RemoveChild(node);
+              providerNode.RemoveChild(node);
               removed = true;
             }
             else
@@ -616,7 +614,7 @@ namespace ProviderConfig
           {
             // The list is rewritten only when something was removed, and true is returned so the
             // caller saves.
-            section.SectionInformation.SetRawXml(ReplaceSection(sectionListName, section.SectionInformation.GetRawXml(), systemData.OuterXml));
+            section.SectionInformation.SetRawXml(ReplaceSection(sectionListName, section.SectionInformation.GetRawXml(), providerNode.OuterXml));
             return true;
           }
         }
@@ -713,7 +711,7 @@ namespace ProviderConfig
       XmlDocument doc = new XmlDocument();
       XmlDocumentFragment fragment = doc.CreateDocumentFragment();
 
-      // raw config sectioun
+      // raw config section
       fragment.InnerXml = section.SectionInformation.GetRawXml();
 
       if(fragment.ChildNodes.Count > 0)
