@@ -4,17 +4,17 @@ using System.Windows.Forms;
 namespace Samples
 {
 	/// <summary>
-	/// The control of a sample. Text put in writeStatus1 goes to the start form's status bar on OnWriteStatus.
+	/// The control of a sample. Text put in status goes to the start form's status bar on OnWriteStatus.
 	/// </summary>
 	public class BaseDemoControl : UserControl
 	{
-		protected string writeStatus1;
+		protected string status;
 
 		public event EventHandler WriteStatus;
 
 		public string Status
 		{
-			get { return writeStatus1; }
+			get { return status; }
 		}
 
 		protected void OnWriteStatus()

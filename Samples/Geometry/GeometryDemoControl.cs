@@ -264,7 +264,7 @@ namespace Samples.Geometry
 
         private void UpdateShowPicture()
         {
-            writeStatus1 = string.Empty;
+            status = string.Empty;
             DataTable dataTable = dataSet.Tables["DEMO_GEOMETRY"];
             if (dataTable != null)
             {
@@ -272,9 +272,9 @@ namespace Samples.Geometry
                 // DESCRIPTION of NULL is shown as "New".
                 DataRowView rowView = (DataRowView)this.BindingContext[dataSet, "DEMO_GEOMETRY"].Current;
                 if (rowView["DESCRIPTION"] == DBNull.Value)
-                    writeStatus1 = "New";
+                    status = "New";
                 else
-                    writeStatus1 = (string)rowView["DESCRIPTION"];
+                    status = (string)rowView["DESCRIPTION"];
 
                 // A row with no ID has never been saved, so nothing can be loaded for it. The
                 // picture is cleared and the method returns before OnWriteStatus.
@@ -313,7 +313,7 @@ namespace Samples.Geometry
             DataTable dataTable = dataSet.Tables["DEMO_GEOMETRY"];
             if (dataTable != null)
             {
-                writeStatus1 = "Result cleared";
+                status = "Result cleared";
                 OnWriteStatus();
                 // The grid is unbound and a new empty DataSet takes the old one's place. The next
                 // Fill loads into that new DataSet.
