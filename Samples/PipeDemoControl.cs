@@ -15,7 +15,7 @@ namespace Samples
 		private DataSet dataSet;
 		private System.Windows.Forms.Panel topPanel;
 		private System.Windows.Forms.Button btClear;
-		private System.Windows.Forms.Button btRecieve;
+		private System.Windows.Forms.Button btReceive;
 		private System.Windows.Forms.TextBox tbPipe;
 		private System.Windows.Forms.Label lbPipe;
 		private System.Windows.Forms.DataGrid dgEmp;
@@ -91,7 +91,7 @@ namespace Samples
 			this.dataSet = new System.Data.DataSet();
 			this.topPanel = new System.Windows.Forms.Panel();
 			this.btClear = new System.Windows.Forms.Button();
-			this.btRecieve = new System.Windows.Forms.Button();
+			this.btReceive = new System.Windows.Forms.Button();
 			this.tbPipe = new System.Windows.Forms.TextBox();
 			this.lbPipe = new System.Windows.Forms.Label();
 			this.dgEmp = new System.Windows.Forms.DataGrid();
@@ -134,7 +134,7 @@ namespace Samples
 																				   this.btSendRow,
 																				   this.btSend,
 																				   this.btClear,
-																				   this.btRecieve,
+																				   this.btReceive,
 																				   this.tbPipe,
 																				   this.lbPipe});
 			this.topPanel.Dock = System.Windows.Forms.DockStyle.Top;
@@ -153,16 +153,16 @@ namespace Samples
 			this.btClear.Text = "Clear";
 			this.btClear.Click += new System.EventHandler(this.btClear_Click);
 			// 
-			// btRecieve
+			// btReceive
 			// 
-			this.btRecieve.Dock = System.Windows.Forms.DockStyle.Right;
-			this.btRecieve.FlatStyle = System.Windows.Forms.FlatStyle.System;
-			this.btRecieve.Location = new System.Drawing.Point(493, 0);
-			this.btRecieve.Name = "btRecieve";
-			this.btRecieve.Size = new System.Drawing.Size(75, 24);
-			this.btRecieve.TabIndex = 19;
-			this.btRecieve.Text = "Recieve";
-			this.btRecieve.Click += new System.EventHandler(this.btRecieve_Click);
+			this.btReceive.Dock = System.Windows.Forms.DockStyle.Right;
+			this.btReceive.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this.btReceive.Location = new System.Drawing.Point(493, 0);
+			this.btReceive.Name = "btReceive";
+			this.btReceive.Size = new System.Drawing.Size(75, 24);
+			this.btReceive.TabIndex = 19;
+			this.btReceive.Text = "Recieve";
+			this.btReceive.Click += new System.EventHandler(this.btReceive_Click);
 			// 
 			// tbPipe
 			// 
@@ -387,7 +387,7 @@ namespace Samples
 			oraPipe1.Send(pipeMsgCol);
 		}
 
-		private void btRecieve_Click(object sender, System.EventArgs e)
+		private void btReceive_Click(object sender, System.EventArgs e)
 		{
 			// The receiving pipe also takes its name from the text box, so it must match the name
 			// used when sending.

@@ -153,16 +153,16 @@ namespace Backend.Tests
 
       grid.CurrentCell = new DataGridCell(1, emp.Columns["ENAME"].Ordinal);
       Click(control, "btSend");
-      Click(control, "btRecieve");
+      Click(control, "btReceive");
       Assert.Equal(emp.Rows[1]["ENAME"] + " \r\n", log.Text);
 
       Click(control, "btSendRow");
-      Click(control, "btRecieve");
+      Click(control, "btReceive");
       string row = string.Concat(emp.Rows[1].ItemArray.Select(v => (v is DBNull ? "0" : v is DateTime d ? d.ToString("d") : v.ToString()) + " "));
       Assert.Equal(emp.Rows[1]["ENAME"] + " \r\n" + row + "\r\n", log.Text);
 
       Stopwatch wait = Stopwatch.StartNew();
-      Click(control, "btRecieve");
+      Click(control, "btReceive");
       Assert.True(wait.Elapsed.TotalSeconds >= 4.5);
       Assert.EndsWith(row + "\r\n\r\n", log.Text);
       Click(control, "btClear");
