@@ -404,7 +404,7 @@ namespace Samples
 					if (msg.Type == OracleDbType.Date)
 						tbLog.Text += ((DateTime)msg.Value).ToString("d") + " ";
 					else
-						tbLog.Text += ((object)msg.Value).ToString() + " ";
+						tbLog.Text += msg.Value.ToString() + " ";
 				}
 			}
 			tbLog.Text += "\r\n";
