@@ -288,13 +288,13 @@ namespace Samples.Geometry
 
                 // The grid query selects only ID and DESCRIPTION, so the geometry of the selected
                 // row is read here with its own query. Only the first result is drawn.
-                OracleCommand CMD = new OracleCommand("SELECT * FROM DEMO_GEOMETRY WHERE ID = :IDENT", this.oraCommand.Connection);
+                OracleCommand command = new OracleCommand("SELECT * FROM DEMO_GEOMETRY WHERE ID = :IDENT", this.oraCommand.Connection);
 
-                CMD.Parameters.Add("IDENT", OracleDbType.Number).Value = this.curID;                
-                GeometryCollection gc = GeometryHelpers.ReadGeometryCollection(CMD, "GEOMETRY_OBJECT");
-                if (gc.Count > 0)
+                command.Parameters.Add("IDENT", OracleDbType.Number).Value = this.curID;                
+                GeometryCollection geometries = GeometryHelpers.ReadGeometryCollection(command, "GEOMETRY_OBJECT");
+                if (geometries.Count > 0)
                 {
-                    this.showPicture.Figure = gc[0];
+                    this.showPicture.Figure = geometries[0];
                     this.showPicture.Visible = true;
                     this.showPicture.Refresh();
                 }
@@ -332,17 +332,17 @@ namespace Samples.Geometry
                 return;
             }
 
-            OracleCommand CMD = new OracleCommand("SELECT * FROM DEMO_GEOMETRY", this.oraCommand.Connection);
+            OracleCommand command = new OracleCommand("SELECT * FROM DEMO_GEOMETRY", this.oraCommand.Connection);
 
-            GeometryCollection gc = GeometryHelpers.ReadGeometryCollection(CMD, "GEOMETRY_OBJECT");
+            GeometryCollection geometries = GeometryHelpers.ReadGeometryCollection(command, "GEOMETRY_OBJECT");
 
-            if (gc != null)
+            if (geometries != null)
             {
                 // Opens one window for every row in the table.
-                foreach (SdoGeometry SGO in gc)
+                foreach (SdoGeometry geometry in geometries)
                 {
-                    ShowFigureForm CF = new ShowFigureForm(SGO);
-                    CF.Show();
+                    ShowFigureForm form = new ShowFigureForm(geometry);
+                    form.Show();
                 }
             }
         }
