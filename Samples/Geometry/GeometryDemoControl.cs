@@ -377,7 +377,6 @@ namespace Samples.Geometry
             // The flag is cleared before saving so the next change of selection does not ask
             // again.
             this.showPicture.Modified = false;
-            DataTable dataTable = dataSet.Tables["DEMO_GEOMETRY"];
             // The current row is read before Update so that its ID is the one the geometry is
             // written to. Called on a change of selection (no sender), the current row is already
             // the new one, so the geometry goes to curID, the row whose picture was shown.
