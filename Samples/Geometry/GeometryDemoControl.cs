@@ -435,39 +435,39 @@ namespace Samples.Geometry
             return result;
         }
 
-        public  static SdoGeometry ReadGeometryObject(OracleObject obj)
+        public  static SdoGeometry ReadGeometryObject(OracleObject geometryObj)
         {
             // A null geometry gives a default SdoGeometry whose point is at the origin, not null,
             // with GType 0 and empty arrays.
-            if (obj.IsNull) return new SdoGeometry();
+            if (geometryObj.IsNull) return new SdoGeometry();
             
-            Point3D pt;
+            Point3D point;
             decimal[] elemInfo, ordinate;
 
-            if (obj["SDO_POINT"] == DBNull.Value || ((OracleObject)obj["SDO_POINT"]).IsNull)
-                pt = null;
+            if (geometryObj["SDO_POINT"] == DBNull.Value || ((OracleObject)geometryObj["SDO_POINT"]).IsNull)
+                point = null;
             else
             {
-                OracleObject ptObj = (OracleObject)obj["SDO_POINT"];
+                OracleObject pointObj = (OracleObject)geometryObj["SDO_POINT"];
                 // A null Z is read as 0, so writing the point back stores Z = 0 rather than NULL.
-                if (ptObj.GetOracleValue("Z") == DBNull.Value)
-                    pt = new Point3D((decimal)ptObj["X"], (decimal)ptObj["Y"], 0m);
+                if (pointObj.GetOracleValue("Z") == DBNull.Value)
+                    point = new Point3D((decimal)pointObj["X"], (decimal)pointObj["Y"], 0m);
                 else
-                    pt = new Point3D((decimal)ptObj["X"], (decimal)ptObj["Y"], (decimal)ptObj["Z"]);
+                    point = new Point3D((decimal)pointObj["X"], (decimal)pointObj["Y"], (decimal)pointObj["Z"]);
             }
 
-            if (obj["SDO_ELEM_INFO"] != DBNull.Value)
+            if (geometryObj["SDO_ELEM_INFO"] != DBNull.Value)
             {
-                OracleArray arr = (OracleArray)obj["SDO_ELEM_INFO"];
+                OracleArray arr = (OracleArray)geometryObj["SDO_ELEM_INFO"];
                 elemInfo = new decimal[arr.Count];
                 for (int i = 0; i < arr.Count; i++)
                     elemInfo[i] = (decimal)arr[i];
             }
             else elemInfo = new decimal[0];
 
-            if (obj["SDO_ORDINATES"] != DBNull.Value)
+            if (geometryObj["SDO_ORDINATES"] != DBNull.Value)
             {
-                OracleArray arr = (OracleArray)obj["SDO_ORDINATES"];
+                OracleArray arr = (OracleArray)geometryObj["SDO_ORDINATES"];
                 ordinate = new decimal[arr.Count];
                 for (int i = 0; i < arr.Count; i++)
                     ordinate[i] = (decimal)arr[i];
@@ -475,10 +475,10 @@ namespace Samples.Geometry
             else ordinate = new decimal[0];
 
             // A null SRID is stored as 0, which UpdateDataBase turns back into NULL.
-            if (obj.GetOracleValue("SDO_SRID") != DBNull.Value)
-                return new SdoGeometry((decimal)obj["SDO_GTYPE"], (decimal)obj["SDO_SRID"], pt, elemInfo, ordinate);
+            if (geometryObj.GetOracleValue("SDO_SRID") != DBNull.Value)
+                return new SdoGeometry((decimal)geometryObj["SDO_GTYPE"], (decimal)geometryObj["SDO_SRID"], point, elemInfo, ordinate);
             else
-                return new SdoGeometry((decimal)obj["SDO_GTYPE"], 0m, pt, elemInfo, ordinate);
+                return new SdoGeometry((decimal)geometryObj["SDO_GTYPE"], 0m, point, elemInfo, ordinate);
             
         }
 
@@ -493,7 +493,7 @@ namespace Samples.Geometry
             string TableName, string FieldName, decimal ID)
         {
 
-            OracleObject obj ;
+            OracleObject geometryObj ;
             OracleObject pointObj;
             OracleArray elementArray;
             OracleArray valueArray;
@@ -504,7 +504,7 @@ namespace Samples.Geometry
 
                 // The object and array types are created on this connection, so it must be open at
                 // this point.
-                obj = new OracleObject("MDSYS.SDO_GEOMETRY", oraConnection);
+                geometryObj = new OracleObject("MDSYS.SDO_GEOMETRY", oraConnection);
                 pointObj = new OracleObject("MDSYS.SDO_POINT_TYPE", oraConnection);
                 elementArray = new OracleArray("MDSYS.SDO_ELEM_INFO_ARRAY", oraConnection);
                 valueArray = new OracleArray("MDSYS.SDO_ORDINATE_ARRAY", oraConnection);                
@@ -517,31 +517,31 @@ namespace Samples.Geometry
                 throw(E);
             }
 
-            if (figure == null) obj = null;
+            if (figure == null) geometryObj = null;
             else
             {
-                obj["SDO_GTYPE"] = figure.SdoGType;
-                if (figure.SdoSrid != 0) obj["SDO_SRID"] = figure.SdoSrid;
-                else obj["SDO_SRID"] = null;
+                geometryObj["SDO_GTYPE"] = figure.SdoGType;
+                if (figure.SdoSrid != 0) geometryObj["SDO_SRID"] = figure.SdoSrid;
+                else geometryObj["SDO_SRID"] = null;
                 if (figure.SdoPoint != null)
                 {
                     pointObj["X"] = figure.SdoPoint.X;
                     pointObj["Y"] = figure.SdoPoint.Y;
                     pointObj["Z"] = figure.SdoPoint.Z;
-                    obj["SDO_POINT"] = pointObj;
+                    geometryObj["SDO_POINT"] = pointObj;
                 }
-                else obj["SDO_POINT"] = null;
-                if (figure.SdoElemInfo == null) obj["SDO_ELEM_INFO"] = null;
+                else geometryObj["SDO_POINT"] = null;
+                if (figure.SdoElemInfo == null) geometryObj["SDO_ELEM_INFO"] = null;
                 else
                 {
                     foreach (decimal I in figure.SdoElemInfo) elementArray.Add(I);
-                    obj["SDO_ELEM_INFO"] = elementArray;
+                    geometryObj["SDO_ELEM_INFO"] = elementArray;
                 }
-                if (figure.SdoOrdinate == null) obj["SDO_ORDINATES"] = null;
+                if (figure.SdoOrdinate == null) geometryObj["SDO_ORDINATES"] = null;
                 else
                 {
                     foreach (decimal I in figure.SdoOrdinate) valueArray.Add(I);
-                    obj["SDO_ORDINATES"] = valueArray;
+                    geometryObj["SDO_ORDINATES"] = valueArray;
 
                 }
             }
@@ -551,7 +551,7 @@ namespace Samples.Geometry
             // The table and field names go into the SQL text itself, so they must be plain
             // identifiers. Only the geometry and the ID are bound as parameters.
             command.CommandText = string.Format("UPDATE {0} SET {1} = :OBJ WHERE ID = :IDENT",TableName,FieldName);
-            command.Parameters.Add("OBJ", OracleDbType.Object).Value = obj;
+            command.Parameters.Add("OBJ", OracleDbType.Object).Value = geometryObj;
             command.Parameters.Add("IDENT", OracleDbType.Number).Value = ID;
             // Execute the command
             command.ExecuteNonQuery();
