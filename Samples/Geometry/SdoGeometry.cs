@@ -28,20 +28,20 @@ namespace Samples.Geometry
 		/// A null source leaves the defaults in place. The source's SdoElemInfo and SdoOrdinate
 		/// must not be null, because both arrays are copied element by element.
 		/// </summary>
-		public SdoGeometry(SdoGeometry obj) : this()
+		public SdoGeometry(SdoGeometry source) : this()
 		{
-			if (this != obj)
+			if (this != source)
 			{
-				if (obj != null)
+				if (source != null)
 				{
-					this.sdoGType = obj.SdoGType;
-					this.sdoSrid  = obj.SdoSrid;
-					this.sdoElemInfo = new decimal [obj.SdoElemInfo.Length];
-					obj.SdoElemInfo.CopyTo(this.sdoElemInfo, 0);
-					this.sdoOrdinate = new decimal [obj.SdoOrdinate.Length];
-					obj.SdoOrdinate.CopyTo(this.sdoOrdinate, 0);
-					if (obj.SdoPoint != null)
-						this.sdoPoint = new Point3D(obj.SdoPoint.X, obj.SdoPoint.Y, obj.SdoPoint.Z);
+					this.sdoGType = source.SdoGType;
+					this.sdoSrid  = source.SdoSrid;
+					this.sdoElemInfo = new decimal [source.SdoElemInfo.Length];
+					source.SdoElemInfo.CopyTo(this.sdoElemInfo, 0);
+					this.sdoOrdinate = new decimal [source.SdoOrdinate.Length];
+					source.SdoOrdinate.CopyTo(this.sdoOrdinate, 0);
+					if (source.SdoPoint != null)
+						this.sdoPoint = new Point3D(source.SdoPoint.X, source.SdoPoint.Y, source.SdoPoint.Z);
 					else
 						this.sdoPoint = null;
 				}
