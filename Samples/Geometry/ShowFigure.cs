@@ -22,9 +22,9 @@ namespace Samples.Geometry
 			Point = 1,
 			Line = 2,
 			Rectangle = 3,
-			Elipse = 4,
-			LinePoligon = 5,
-			CurvePoligon = 6
+			Ellipse = 4,
+			LinePolygon = 5,
+			CurvePolygon = 6
 		}
 
 		private ContextMenu    contextMenu;
@@ -431,13 +431,13 @@ namespace Samples.Geometry
 					operation = AddFigureOperation.Rectangle;
 					break;
 				case 3:
-					operation = AddFigureOperation.Elipse;
+					operation = AddFigureOperation.Ellipse;
 					break;
 				case 4:
-					operation = AddFigureOperation.LinePoligon;
+					operation = AddFigureOperation.LinePolygon;
 					break;
 				case 5:
-					operation = AddFigureOperation.CurvePoligon;
+					operation = AddFigureOperation.CurvePolygon;
 					break;
 			}
 
@@ -501,7 +501,7 @@ namespace Samples.Geometry
 							buttonClicked = true;
 						}
 						break;
-					case AddFigureOperation.Elipse:
+					case AddFigureOperation.Ellipse:
 						if (buttonClicked)
 						{
 							buttonClicked = false;
@@ -518,7 +518,7 @@ namespace Samples.Geometry
 							buttonClicked = true;
 						}
 						break;
-					case AddFigureOperation.CurvePoligon:
+					case AddFigureOperation.CurvePolygon:
 						if (!buttonClicked)
 						{
 							mouseX = e.X;
@@ -540,7 +540,7 @@ namespace Samples.Geometry
 							mouseY = e.Y;
 						}
 						break;
-					case AddFigureOperation.LinePoligon:
+					case AddFigureOperation.LinePolygon:
 						if (!buttonClicked)
 						{
 							mouseX = e.X;
@@ -592,8 +592,8 @@ namespace Samples.Geometry
 				switch (operation)
 				{
 					case AddFigureOperation.Line:
-					case AddFigureOperation.LinePoligon:
-					case AddFigureOperation.CurvePoligon:
+					case AddFigureOperation.LinePolygon:
+					case AddFigureOperation.CurvePolygon:
 						// Refresh repaints the figure first so the rubber-band shape is drawn over
 						// it, not over older previews.
 						this.Refresh();
@@ -603,7 +603,7 @@ namespace Samples.Geometry
 						this.Refresh();
 						graphics.DrawRectangle(pen, mouseX, mouseY, e.X - mouseX, e.Y - mouseY);
 						break;
-					case AddFigureOperation.Elipse:
+					case AddFigureOperation.Ellipse:
 						if ((e.X > mouseX) && (e.Y > mouseY))
 						{
 							this.Refresh();
