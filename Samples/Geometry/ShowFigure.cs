@@ -65,7 +65,7 @@ namespace Samples.Geometry
 		/// True once a polygon element has been started, so later clicks of the same polygon only
 		/// add ordinates and no new SdoElemInfo triplet.
 		/// </summary>
-		bool isPolinom;
+		bool polygonStarted;
 		bool modified;
 
 		private const string UnsupportedFormat = "Unsupported SDO_GEOMETRY format.";
@@ -527,7 +527,7 @@ namespace Samples.Geometry
 						}
 						else
 						{
-							if (!isPolinom)
+							if (!polygonStarted)
 								data = new decimal[4] {(mouseX - 20)/scaleX, (Height - 20 - mouseY)/scaleY, (e.X - 20)/scaleX, (Height - 20 - e.Y)/scaleY};
 							else
 								data = new decimal[2] {(e.X - 20)/scaleX, (Height - 20 - e.Y)/scaleY};
@@ -549,7 +549,7 @@ namespace Samples.Geometry
 						}
 						else
 						{
-							if (!isPolinom)
+							if (!polygonStarted)
 								data = new decimal[4] {(mouseX - 20)/scaleX, (Height - 20 - mouseY)/scaleY, (e.X - 20)/scaleX, (Height - 20 - e.Y)/scaleY};
 							else
 								data = new decimal[2] {(e.X - 20)/scaleX, (Height - 20 - e.Y)/scaleY};
@@ -568,7 +568,7 @@ namespace Samples.Geometry
 				buttonClicked = false;
 
 				//polygons
-				isPolinom = false;
+				polygonStarted = false;
 			}
 			this.Refresh();
 		}
@@ -650,13 +650,13 @@ namespace Samples.Geometry
 
 					//polygon, not polygons
 					if (bPol)
-						isPolinom = true;
+						polygonStarted = true;
 				}
 				else
 				{
 					//polygon, not polygons
 					//append new element to SDO_ELEM_INFO
-					if (!isPolinom || !bPol)
+					if (!polygonStarted || !bPol)
 					{
 
 						int ElemInfoOldSize = figure.SdoElemInfo.Length;
@@ -671,7 +671,7 @@ namespace Samples.Geometry
 
 						//polygon, not polygons
 						if (bPol)
-							isPolinom = true;
+							polygonStarted = true;
 					}
 					// An element of another kind makes the figure a collection.
 					if (figure.SdoGType != gtype)
@@ -702,7 +702,7 @@ namespace Samples.Geometry
 
 				//polygon, not polygons
 				if (bPol)
-					isPolinom = true;
+					polygonStarted = true;
 			}
 		}
 
