@@ -618,7 +618,7 @@ namespace Samples.Geometry
 		/// Appends one element to figure and writes both arrays. With bPol set and a polygon
 		/// already open, only the ordinates are extended.
 		/// </summary>
-		private void SaveFigure(int gtype, int type1, int type2, decimal[] points, bool bPol)
+		private void SaveFigure(int gtype, int elemType, int interpretation, decimal[] points, bool bPol)
 		{
 			Modified = true;
 			int count = points.Length;
@@ -639,8 +639,8 @@ namespace Samples.Geometry
 					ElemInfo[1] = 1;
 					ElemInfo[2] = 1;
 					ElemInfo[3] = 2;
-					ElemInfo[4] = type1;
-					ElemInfo[5] = type2;
+					ElemInfo[4] = elemType;
+					ElemInfo[5] = interpretation;
 					figure.SdoOrdinate = new decimal[2 + count];
 					Ordinate[0] = point.X;
 					Ordinate[1] = point.Y;
@@ -666,8 +666,8 @@ namespace Samples.Geometry
 						// The new element begins at the current end of SdoOrdinate, as a
 						// zero-based offset.
 						ElemInfo[ElemInfoOldSize] = figure.SdoOrdinate.Length;
-						ElemInfo[ElemInfoOldSize + 1] = type1;
-						ElemInfo[ElemInfoOldSize + 2] = type2;
+						ElemInfo[ElemInfoOldSize + 1] = elemType;
+						ElemInfo[ElemInfoOldSize + 2] = interpretation;
 
 						//polygon, not polygons
 						if (bPol)
@@ -694,8 +694,8 @@ namespace Samples.Geometry
 				figure.SdoPoint = null;
 				figure.SdoElemInfo = new decimal[3];
 				ElemInfo[0] = 0;
-				ElemInfo[1] = type1;
-				ElemInfo[2] = type2;
+				ElemInfo[1] = elemType;
+				ElemInfo[2] = interpretation;
 				figure.SdoOrdinate = new decimal[count];
 				for (int i = 0; i < count; i++)
 					Ordinate[i] = points[i];
