@@ -661,7 +661,7 @@ namespace Samples.Geometry
 
 						int ElemInfoOldSize = figure.SdoElemInfo.Length;
 						decimal[] newElemInfo = new decimal[ElemInfoOldSize + 3];
-						figure.SdoElemInfo.CopyTo((Array)newElemInfo, 0);
+						figure.SdoElemInfo.CopyTo(newElemInfo, 0);
 						figure.SdoElemInfo = newElemInfo;
 						// The new element begins at the current end of SdoOrdinate, as a
 						// zero-based offset.
@@ -679,7 +679,7 @@ namespace Samples.Geometry
 					//append new element to SDO_ORDINATE
 					int OrdinateOldSize = figure.SdoOrdinate.Length;
 					decimal[] newOrdinate = new decimal[OrdinateOldSize + count];
-					figure.SdoOrdinate.CopyTo((Array)newOrdinate, 0);
+					figure.SdoOrdinate.CopyTo(newOrdinate, 0);
 					figure.SdoOrdinate = newOrdinate;
 					for (int i = 0; i < count; i++)
 						Ordinate[OrdinateOldSize + i] = points[i];
@@ -745,12 +745,12 @@ namespace Samples.Geometry
 						switch((int)ElemInfo[offset + 1])
 						{
 							case 4:
-								for(int j = (int)i+1; j < i + (int)ElemInfo[offset + 2] + 1; j++)
+								for(int j = i+1; j < i + (int)ElemInfo[offset + 2] + 1; j++)
 									ElemInfo[1 + j*3] = 2;
 								break;
 							case 1005:
 							case 2005:
-								for(int k = (int)i+1; k < i + (int)ElemInfo[offset + 2] + 1; k++)
+								for(int k = i+1; k < i + (int)ElemInfo[offset + 2] + 1; k++)
 									ElemInfo[1 + k*3] = 1003;
 								break;
 						}
