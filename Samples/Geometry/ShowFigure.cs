@@ -372,38 +372,38 @@ namespace Samples.Geometry
 
 		private void DrawSystemCoordinate(Graphics graphics)
 		{
-			Pen p = new Pen(Color.Blue, 1);
-			Font f = new Font("Lucida Sans Unicode", 7);
-			Brush b = new SolidBrush(Color.Blue);
+			Pen axisPen = new Pen(Color.Blue, 1);
+			Font font = new Font("Lucida Sans Unicode", 7);
+			Brush brush = new SolidBrush(Color.Blue);
 
 			// Integer division runs before the result becomes decimal. Example: a width of 584
 			// gives 534/15 = 35.
 			scaleX = (Width - 50)/15;
 			scaleY = (Height - 25)/15;
 
-			graphics.DrawLine(p, 20, Height - 20, Width - 30, Height - 20); // x
-			graphics.DrawLine(p, 20, Height - 20, 20, 5); //y
+			graphics.DrawLine(axisPen, 20, Height - 20, Width - 30, Height - 20); // x
+			graphics.DrawLine(axisPen, 20, Height - 20, 20, 5); //y
 
-			graphics.DrawLine(p, Width - 30, Height - 20, Width - 35, Height - 15);
-			graphics.DrawLine(p, Width - 30, Height - 20, Width - 35, Height - 25);
+			graphics.DrawLine(axisPen, Width - 30, Height - 20, Width - 35, Height - 15);
+			graphics.DrawLine(axisPen, Width - 30, Height - 20, Width - 35, Height - 25);
 
-			graphics.DrawLine(p, 20, 5, 25, 10);
-			graphics.DrawLine(p, 20, 5, 15, 10);
+			graphics.DrawLine(axisPen, 20, 5, 25, 10);
+			graphics.DrawLine(axisPen, 20, 5, 15, 10);
 
 			// Tick marks 1 to 15 are placed through ScalePoint so they match the figures.
 			for( int i = 1; i < 16; i++ )
 			{
 				Point pt = ScalePoint(i, i);
 
-				graphics.DrawLine(p, pt.X, Height - 15, pt.X, Height - 25);
-				graphics.DrawString(i.ToString(), f, b, pt.X - 5, Height - 15);
+				graphics.DrawLine(axisPen, pt.X, Height - 15, pt.X, Height - 25);
+				graphics.DrawString(i.ToString(), font, brush, pt.X - 5, Height - 15);
 
-				graphics.DrawLine(p, 15, pt.Y, 25, pt.Y);
-				graphics.DrawString(i.ToString(), f, b, 0, pt.Y - 7);
+				graphics.DrawLine(axisPen, 15, pt.Y, 25, pt.Y);
+				graphics.DrawString(i.ToString(), font, brush, 0, pt.Y - 7);
 			}
-			p.Dispose();
-			f.Dispose();
-			b.Dispose();
+			axisPen.Dispose();
+			font.Dispose();
+			brush.Dispose();
 		}
 
 		private void Clear_Click(object sender, System.EventArgs e)
