@@ -70,8 +70,7 @@ namespace Samples.Crystal
 		public virtual string GetCustomizedCacheKey(RequestContext request)
 		{
 			// A null key leaves the cache key choice to the caching framework.
-			string key = null;
-			return key;
+			return null;
 		}
 	}
 }
