@@ -4,7 +4,7 @@ using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Data;
-using Devart.Data.Synchronization.Extensions;
+using System.Linq;
 
 namespace Devart.Data.Synchronization
 {

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Text;
 using Microsoft.Synchronization.Data;
 using Devart.Data.Synchronization.Base;
-using Devart.Data.Synchronization.Extensions;
+using System.Linq;
 
 namespace Devart.Data.Synchronization
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using Devart.Data.Synchronization.Extensions;
 
 namespace Devart.Data.Synchronization
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using Devart.Data.Synchronization.Extensions;
+using System.Linq;
 using Microsoft.Synchronization;
 using Microsoft.Synchronization.Data;
 
@@ -157,7 +157,7 @@ namespace Devart.Data.Synchronization
 			foreach (var configuration in GetAllConfigurationWithExcept(exceptConfiguration))
 				foreach (var adapterConfiguration in configuration.AdapterConfigurations)
 					foreach (var objectName in getAdapterObjects(adapterConfiguration))
-						if (!ExtHelper.Contains<string>(resultObjects, objectName, syncConnection.StringComparator()))
+						if (!Enumerable.Contains<string>(resultObjects, objectName, syncConnection.StringComparator()))
 							resultObjects.Add(objectName);
 
 			return resultObjects;
@@ -177,8 +177,8 @@ namespace Devart.Data.Synchronization
 				return otherObjects;
 
 			// Generating list of objects in the scopeName config that don't occur in other configurations
-			return ExtHelper.ToList<string>(ExtHelper.Except<string>(
-				ExtHelper.ToList<string>(ExtHelper.SelectMany<SyncProviderAdapterConfiguration, string>(scopeConfiguration.AdapterConfigurations,
+			return Enumerable.ToList<string>(Enumerable.Except<string>(
+				Enumerable.ToList<string>(Enumerable.SelectMany<SyncProviderAdapterConfiguration, string>(scopeConfiguration.AdapterConfigurations,
 					conf => getAdapterObjects(conf))),
 				otherObjects, syncConnection.StringComparator()));
 		}
@@ -190,7 +190,7 @@ namespace Devart.Data.Synchronization
 		protected List<SyncProviderScopeConfiguration> GetAllConfigurationWithExcept(SyncProviderScopeConfiguration exceptConfiguration)
 		{
 			if (exceptConfiguration != null && allConfigurationsCache.Count > 1)
-				return ExtHelper.ToList<SyncProviderScopeConfiguration>(ExtHelper.Where<SyncProviderScopeConfiguration>(allConfigurationsCache,
+				return Enumerable.ToList<SyncProviderScopeConfiguration>(Enumerable.Where<SyncProviderScopeConfiguration>(allConfigurationsCache,
 					conf => conf.ConfigurationId != exceptConfiguration.ConfigurationId));
 			return allConfigurationsCache;
 		}

@@ -5,7 +5,7 @@ namespace Devart.Data.Synchronization
   using System.Collections.ObjectModel;
   using System.Data.Common;
   using Microsoft.Synchronization.Data;
-  using Devart.Data.Synchronization.Extensions;
+  using System.Linq;
 
   /// <summary>
   /// Provisions one table for sync: the base table, its tracking table, triggers and procedures,
@@ -226,7 +226,7 @@ namespace Devart.Data.Synchronization
         IEqualityComparer<string> cmp = syncConnection.StringComparator();
 
         // Matches on the unquoted column name, so the caller passes the name without brackets.
-        var column = ExtHelper.FirstOrDefault<DbSyncColumnDescription>(table.Columns, c => cmp.Equals(c.UnquotedName, name));
+        var column = Enumerable.FirstOrDefault<DbSyncColumnDescription>(table.Columns, c => cmp.Equals(c.UnquotedName, name));
         if (column == null) {
           throw new DbProvisioningException(string.Format("Cannot add filter column '{0}' because the table '{1}' does not contain a column that has that name. Ensure that you specify the correct values for DbSyncTableDescription.Columns and SqlSyncTableProvisioning.FilterColumns.", name, this.table.LocalName));
         }
@@ -474,12 +474,12 @@ namespace Devart.Data.Synchronization
         else if (FilterColumns.Count > 0)
         {
           // If filter changed, new filter columns are added to the tracking table and populated
-          List<string> trackignTableColumns = ExtHelper.ToList<string>(ExtHelper.Select<DbSyncColumnDescription, string>(syncConnection.GetTrackingTableColumns(adapterConfiguration.TrackingTableName), c => c.UnquotedName));
+          List<string> trackignTableColumns = Enumerable.ToList<string>(Enumerable.Select<DbSyncColumnDescription, string>(syncConnection.GetTrackingTableColumns(adapterConfiguration.TrackingTableName), c => c.UnquotedName));
 
           // Only filter columns the existing tracking table lacks are added, compared by unquoted
           // name with the connection's comparer.
-          var newTrackingTableColumns = ExtHelper.ToList<DbSyncColumnDescription>(ExtHelper.Where<DbSyncColumnDescription>(FilterColumns, c => !ExtHelper.Contains<string>(trackignTableColumns, c.UnquotedName, syncConnection.StringComparator())));
-          if (ExtHelper.Count<DbSyncColumnDescription>(newTrackingTableColumns) > 0)
+          var newTrackingTableColumns = Enumerable.ToList<DbSyncColumnDescription>(Enumerable.Where<DbSyncColumnDescription>(FilterColumns, c => !Enumerable.Contains<string>(trackignTableColumns, c.UnquotedName, syncConnection.StringComparator())));
+          if (Enumerable.Count<DbSyncColumnDescription>(newTrackingTableColumns) > 0)
           {
             SyncTracer.Info("Filter columns '{0}' needs to be added to triggers and side table", string.Join(", ", newTrackingTableColumns.ConvertAll(c => c.UnquotedName).ToArray()));
             syncConnection.AddNewFilterColumn(adapterConfiguration.TrackingTableName, newTrackingTableColumns);
@@ -574,7 +574,7 @@ namespace Devart.Data.Synchronization
       {
         throw new DbProvisioningException("Cannot use a DbSyncTableDescription with an empty column list for table provisioning.");
       }
-      if (ExtHelper.Count<DbSyncColumnDescription>(tableDescription.PkColumns) == 0)
+      if (Enumerable.Count<DbSyncColumnDescription>(tableDescription.PkColumns) == 0)
       {
         throw new DbProvisioningException(string.Format("Cannot use a DbSyncTableDescription with no primary key columns defined for synchronization provisioning. Ensure that you have specified primary key columns for table '{0}'", tableDescription.LocalName));
       }

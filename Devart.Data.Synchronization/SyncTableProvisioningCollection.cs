@@ -3,7 +3,7 @@ namespace Devart.Data.Synchronization
   using System;
   using System.Collections.ObjectModel;
   using Microsoft.Synchronization.Data;
-  using Devart.Data.Synchronization.Extensions;
+  using System.Linq;
 
   /// <summary>
   /// Holds per-table provisionings and allows lookup by unquoted global name.
@@ -21,7 +21,7 @@ namespace Devart.Data.Synchronization
 
         // The comparison is ordinal and case-sensitive; it returns the first match or null when
         // none matches.
-        return ExtHelper.FirstOrDefault<SyncTableProvisioning>(ExtHelper.Where<SyncTableProvisioning>(Items, p => p.UnquotedGlobalName == globalTableName));
+        return Enumerable.FirstOrDefault<SyncTableProvisioning>(Enumerable.Where<SyncTableProvisioning>(Items, p => p.UnquotedGlobalName == globalTableName));
       }
     }
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using Devart.Data.Synchronization.Extensions;
+using System.Linq;
 using Microsoft.Synchronization.Data;
 
 namespace Devart.Data.Synchronization
@@ -247,7 +247,7 @@ namespace Devart.Data.Synchronization
 
 			// No columns is treated as a missing table, because the schema query does not report a
 			// missing table in any other way.
-			if (ExtHelper.Count<DbSyncColumnDescription>(schemaColumns) == 0)
+			if (Enumerable.Count<DbSyncColumnDescription>(schemaColumns) == 0)
 				throw new Exception(string.Format("Table not found {0}", table.UnquotedLocalName));
 
 			foreach (DbSyncColumnDescription schemaColumn in schemaColumns)
@@ -256,8 +256,8 @@ namespace Devart.Data.Synchronization
 
 				// The filter match uses the connection's string comparer, so case sensitivity
 				// follows the database; filter names that match no column are ignored.
-				if (ExtHelper.Count<string>(columnFilter) > 0)
-					include = ExtHelper.Contains<string>(columnFilter, schemaColumn.UnquotedName, syncConnection.StringComparator());
+				if (Enumerable.Count<string>(columnFilter) > 0)
+					include = Enumerable.Contains<string>(columnFilter, schemaColumn.UnquotedName, syncConnection.StringComparator());
 
 				if (include)
 					table.Columns.Add(schemaColumn);
