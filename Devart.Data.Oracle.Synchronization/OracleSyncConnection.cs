@@ -474,7 +474,7 @@ namespace Devart.Data.Oracle.Synchronization
       return new string[] { unquotedSchema, unquotedTable, null };
     }
 
-    protected override string[] GetTriggerContstraints(string name)
+    protected override string[] GetTriggerConstraints(string name)
     {
       string unquotedSchema, unquotedTrigger;
       ParseObjectName(name, out unquotedSchema, out unquotedTrigger);

@@ -136,7 +136,7 @@ namespace Devart.Data.Synchronization
         /// </summary>
         protected virtual void Configurate()
         {
-            SyncProviderScopeConfiguration configuration = syncConnection.ReadScopeConfiguraton(ScopeName);
+            SyncProviderScopeConfiguration configuration = syncConnection.ReadScopeConfiguration(ScopeName);
 
             // Clearing first keeps a second BeginSession on the same provider from duplicating
             // every adapter.
@@ -164,15 +164,15 @@ namespace Devart.Data.Synchronization
             foreach (var column in configuration.Columns.Where(c => c.IsPrimaryKey))
                 adapter.RowIdColumns.Add(column.UnquotedName);
 
-            adapter.SelectIncrementalChangesCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.SelectChangesProcName);
-            adapter.SelectRowCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.SelectRowProcName);
-            adapter.InsertCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.InsertProcName);
-            adapter.UpdateCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.UpdateProcName);
-            adapter.DeleteCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.DeleteProcName);
+            adapter.SelectIncrementalChangesCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.SelectChangesProcName);
+            adapter.SelectRowCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.SelectRowProcName);
+            adapter.InsertCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.InsertProcName);
+            adapter.UpdateCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.UpdateProcName);
+            adapter.DeleteCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.DeleteProcName);
 
-            adapter.InsertMetadataCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.InsertMetadataProcName);
-            adapter.UpdateMetadataCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.UpdateMetadataProcName);
-            adapter.DeleteMetadataCommand = syncConnection.CreateDbCommandForStroredProcedure(configuration.DeleteMetadataProcName);
+            adapter.InsertMetadataCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.InsertMetadataProcName);
+            adapter.UpdateMetadataCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.UpdateMetadataProcName);
+            adapter.DeleteMetadataCommand = syncConnection.CreateDbCommandForStoredProcedure(configuration.DeleteMetadataProcName);
 
             adapter.SelectMetadataForCleanupCommand = syncConnection.DbConnection.CreateCommand();
             // The cast assumes the command built for the select-changes procedure is a DbCommand.
@@ -210,12 +210,12 @@ namespace Devart.Data.Synchronization
         {
             // Scope-wide procedures are named through syncConnection.GetFullName rather than
             // through any adapter configuration.
-            return syncConnection.CreateDbCommandForStroredProcedure(syncConnection.GetFullName(SyncObjectType.UpdateScopeInfoProcedure));
+            return syncConnection.CreateDbCommandForStoredProcedure(syncConnection.GetFullName(SyncObjectType.UpdateScopeInfoProcedure));
         }
 
         protected virtual IDbCommand CreateSelectNewTimestampCommand()
         {
-            return syncConnection.CreateDbCommandForStroredProcedure(syncConnection.GetFullName(SyncObjectType.GetNewTimestampProcedure));
+            return syncConnection.CreateDbCommandForStoredProcedure(syncConnection.GetFullName(SyncObjectType.GetNewTimestampProcedure));
         }
     }
 

@@ -90,7 +90,7 @@ namespace Devart.Data.Synchronization
       get { return DbConnection.Database; }
     }
 
-    public string ScriptSeperator
+    public string ScriptSeparator
     {
       get { return ";\n\n"; }
     }
@@ -129,11 +129,11 @@ namespace Devart.Data.Synchronization
     #region Instantiation Methods
 
     /// <summary>
-    /// Creates the db command for stroed procedure.
+    /// Creates the db command for a stored procedure.
     /// </summary>
     /// <param name="name">The name.</param>
     /// <returns></returns>
-    public IDbCommand CreateDbCommandForStroredProcedure(string name)
+    public IDbCommand CreateDbCommandForStoredProcedure(string name)
     {
       var result = DbConnection.CreateCommand();
       
@@ -155,7 +155,7 @@ namespace Devart.Data.Synchronization
     /// </summary>
     /// <param name="name">The name.</param>
     /// <returns></returns>
-    public virtual string UnqoteName(string name)
+    public virtual string UnquoteName(string name)
     {
       if (string.IsNullOrEmpty(name))
         return name;
@@ -562,7 +562,7 @@ namespace Devart.Data.Synchronization
       if (IsScriptRecording)
       {
         scriptBuilder.Append(commandText);
-        scriptBuilder.Append(ScriptSeperator);
+        scriptBuilder.Append(ScriptSeparator);
         return;
       }
 
@@ -774,7 +774,7 @@ namespace Devart.Data.Synchronization
       OpenConnection();
       try
       {
-        var s = DbConnection.GetSchema("Triggers", GetTriggerContstraints(name));
+        var s = DbConnection.GetSchema("Triggers", GetTriggerConstraints(name));
         return s.Rows.Count > 0 ? true : false;
       }
       finally
@@ -846,7 +846,7 @@ namespace Devart.Data.Synchronization
       return GetObjectConstraints(name);
     }
 
-    protected virtual string[] GetTriggerContstraints(string name)
+    protected virtual string[] GetTriggerConstraints(string name)
     {
       return GetObjectConstraints(name);
     }
@@ -995,7 +995,7 @@ namespace Devart.Data.Synchronization
     /// </summary>
     /// <param name="name"></param>
     /// <returns></returns>
-    public virtual SyncProviderScopeConfiguration ReadScopeConfiguraton(string name)
+    public virtual SyncProviderScopeConfiguration ReadScopeConfiguration(string name)
     {
       #region Code
       OpenConnection();
@@ -1488,7 +1488,7 @@ namespace Devart.Data.Synchronization
 
     /// <summary>
     /// The scopes that share a configuration are found through scope_config_id, the same key
-    /// ReadScopeConfiguraton joins on.
+    /// ReadScopeConfiguration joins on.
     /// </summary>
     public string GenerateSelectTemplateScopes(Guid configId)
     {
@@ -1618,7 +1618,7 @@ namespace Devart.Data.Synchronization
       tableTemplateParameters.TrackingTablePrimaryKeyCondition = GetColumnEqualParametersList(trackingTableAlias, pkColumns, " AND ");
       tableTemplateParameters.TrackingTablePrimaryKeyConditionWithoutAlias = GetColumnEqualParametersList("", pkColumns, " AND ");
 
-      tableTemplateParameters.JoinCondition = GetJoinCoindition(tableAlias, tableTemplateParameters.TrackingTableAlias, pkColumns);
+      tableTemplateParameters.JoinCondition = GetJoinCondition(tableAlias, tableTemplateParameters.TrackingTableAlias, pkColumns);
       tableTemplateParameters.FilterCondition = GetFilterCondition(filterClause, filterColumns, trackingTableAlias);
 
       tableTemplateParameters.TriggerInsertCheckCondition = ConvertColumnsList(pkColumns, (column) => { return String.Format("{0} = new.{0}", GetColumnName(column)); }, " AND ");
@@ -1687,7 +1687,7 @@ namespace Devart.Data.Synchronization
       #endregion
     }
 
-    protected string GetJoinCoindition(string tableAlias, string trackingTableAlias, IEnumerable<DbSyncColumnDescription> pkColumns)
+    protected string GetJoinCondition(string tableAlias, string trackingTableAlias, IEnumerable<DbSyncColumnDescription> pkColumns)
     {
       #region Code
       sb.Clear();

@@ -102,7 +102,7 @@ namespace Devart.Data.Synchronization
 
 				SyncTracer.Info("----- Deprovisioning Scope '{0}' on Database '{1}' -----", scopeName, syncConnection.DisplayDatabaseName);
 
-				SyncProviderScopeConfiguration configuration = syncConnection.ReadScopeConfiguraton(scopeName);
+				SyncProviderScopeConfiguration configuration = syncConnection.ReadScopeConfiguration(scopeName);
 
 				// The transaction starts after the reads, so only the drops and deletes are rolled
 				// back when something fails.

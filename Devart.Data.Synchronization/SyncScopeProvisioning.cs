@@ -309,8 +309,8 @@ namespace Devart.Data.Synchronization
                     DbSyncTableDescription tableDesc = new DbSyncTableDescription();
                     // Names in the stored configuration are quoted; they are unquoted so the table
                     // description holds bare names.
-                    tableDesc.LocalName = syncConnection.UnqoteName(adapter.TableName);
-                    tableDesc.GlobalName = syncConnection.UnqoteName(adapter.GlobalTableName);
+                    tableDesc.LocalName = syncConnection.UnquoteName(adapter.TableName);
+                    tableDesc.GlobalName = syncConnection.UnquoteName(adapter.GlobalTableName);
                     foreach (DbSyncColumnDescription column in adapter.Columns)
                     {
                         tableDesc.Columns.Add(column);
@@ -673,7 +673,7 @@ namespace Devart.Data.Synchronization
             try
             {
                 // The command is disposed even when setting a parameter throws.
-                using (DbCommand cmd = (DbCommand) syncConnection.CreateDbCommandForStroredProcedure(table.SelectChangesProcName))
+                using (DbCommand cmd = (DbCommand) syncConnection.CreateDbCommandForStoredProcedure(table.SelectChangesProcName))
                 {
                     // The fixed sync arguments let the procedure run on its own; only the filter
                     // values come from the caller.

@@ -197,11 +197,11 @@ namespace Devart.Data.Synchronization
 
 			DbSyncScopeDescription description = new DbSyncScopeDescription(scopeName);
 
-			foreach (SyncProviderAdapterConfiguration adapterCfg in syncConnection.ReadScopeConfiguraton(scopeName).AdapterConfigurations)
+			foreach (SyncProviderAdapterConfiguration adapterCfg in syncConnection.ReadScopeConfiguration(scopeName).AdapterConfigurations)
 			{
 				// Stored table names may be quoted, so the quotes are removed before the local
 				// name is given to the description.
-				DbSyncTableDescription tableDesc = new DbSyncTableDescription(syncConnection.UnqoteName(adapterCfg.TableName));
+				DbSyncTableDescription tableDesc = new DbSyncTableDescription(syncConnection.UnquoteName(adapterCfg.TableName));
 				tableDesc.GlobalName = adapterCfg.GlobalTableName;
 				
 				foreach (DbSyncColumnDescription column in adapterCfg.Columns)
