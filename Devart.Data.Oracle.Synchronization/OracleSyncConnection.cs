@@ -217,8 +217,8 @@ namespace Devart.Data.Oracle.Synchronization
 
       // The comparer removes duplicates, so a filter column that is also a key column, or already
       // in the tracking table, is listed only once.
-      var targetTableColumns = primaryKeyColumns.Union(filterColumns).Union(GetTrackingTableColumns(trackingTableName), new TrakingTableColumnComparer());
-      var pureFilterColumns = filterColumns.Union(GetTrackingTableColumns(trackingTableName), new TrakingTableColumnComparer());
+      var targetTableColumns = primaryKeyColumns.Union(filterColumns).Union(GetTrackingTableColumns(trackingTableName), new TrackingTableColumnComparer());
+      var pureFilterColumns = filterColumns.Union(GetTrackingTableColumns(trackingTableName), new TrackingTableColumnComparer());
 
       result.TriggerInsertColumnsList = ConvertColumnsList(targetTableColumns,
         GetColumnName,
@@ -288,7 +288,7 @@ namespace Devart.Data.Oracle.Synchronization
       {
         // Key columns are already filled in the tracking table, so only non-key filter columns are
         // copied.
-        if (!primaryKey.Contains(filterColumn, new TrakingTableColumnComparer()))
+        if (!primaryKey.Contains(filterColumn, new TrackingTableColumnComparer()))
         {
           if (!first)
           {

@@ -223,7 +223,7 @@ namespace Devart.Data.Synchronization
     /// Two column descriptions are equal when their unquoted names match case-sensitively, so the
     /// same column written with and without quotes counts once.
     /// </summary>
-    internal class TrakingTableColumnComparer : IEqualityComparer<DbSyncColumnDescription>
+    internal class TrackingTableColumnComparer : IEqualityComparer<DbSyncColumnDescription>
     {
         #region IEqualityComparer<DbSyncColumnDescription> Members
 

@@ -1401,7 +1401,7 @@ namespace Devart.Data.Synchronization
 
       foreach (var column in filterColumns)
       {
-        if (!primaryKey.Contains(column, new TrakingTableColumnComparer()))
+        if (!primaryKey.Contains(column, new TrackingTableColumnComparer()))
         {
           if (!isFirst)
           {
@@ -1462,7 +1462,7 @@ namespace Devart.Data.Synchronization
 
       foreach (var column in filterColumns)
       {
-        if (!primaryKey.Contains(column, new TrakingTableColumnComparer()))
+        if (!primaryKey.Contains(column, new TrackingTableColumnComparer()))
         {
           if (!isFirst)
           {
@@ -1584,7 +1584,7 @@ namespace Devart.Data.Synchronization
 
       // The comparer matches tracking table columns, so filter columns that equal key columns are
       // recognized even as different objects.
-      var filterColumnsNopk = filterColumns.Except(pkColumns, new TrakingTableColumnComparer());
+      var filterColumnsNopk = filterColumns.Except(pkColumns, new TrackingTableColumnComparer());
       // Filter columns that are also key columns are left out, because the key definition already
       // declares them. A trailing comma is added only when something remains, so the template can
       // follow it directly with more columns.
@@ -1624,9 +1624,9 @@ namespace Devart.Data.Synchronization
       tableTemplateParameters.TriggerInsertCheckCondition = ConvertColumnsList(pkColumns, (column) => { return String.Format("{0} = new.{0}", GetColumnName(column)); }, " AND ");
       // Union with the comparer removes columns that appear both as key or filter columns and as
       // tracking table columns, so the trigger insert lists each column once.
-      var triggerFields = pkColumns.Union(filterColumns).Union(GetTrackingTableColumns(trackingTableName), new TrakingTableColumnComparer());
+      var triggerFields = pkColumns.Union(filterColumns).Union(GetTrackingTableColumns(trackingTableName), new TrackingTableColumnComparer());
 
-      var triggerFilterFields = filterColumns.Union(GetTrackingTableColumns(trackingTableName), new TrakingTableColumnComparer());
+      var triggerFilterFields = filterColumns.Union(GetTrackingTableColumns(trackingTableName), new TrackingTableColumnComparer());
 
       tableTemplateParameters.TriggerInsertColumnsList = ConvertColumnsList(triggerFields, GetColumnName, ",\n          ");
       tableTemplateParameters.TriggerInsertValuesList = ConvertColumnsList(triggerFields, (column) => { return String.Format("new.{0}", GetColumnName(column)); }, ",\n          ");
