@@ -330,10 +330,10 @@ namespace Devart.Data.Oracle.Synchronization
         base.AddScopeConfigEntry(configId, data);
     }
 
-    protected override string GenerateTemplate(string tempalteName, string objectName, object parameters)
+    protected override string GenerateTemplate(string templateName, string objectName, object parameters)
     {
       // Templates are normalised to LF line endings before they are run.
-      return base.GetTemplate(tempalteName).InjectSingleValue("Name", objectName).Inject(parameters).Replace("\r\n", "\n");
+      return base.GetTemplate(templateName).InjectSingleValue("Name", objectName).Inject(parameters).Replace("\r\n", "\n");
     }
 
     protected override string LocalCreatePeerTimestamp

@@ -630,7 +630,7 @@ namespace Devart.Data.Synchronization
     /// </summary>
     public IEnumerable<DbSyncColumnDescription> GetTrackingTableColumns(string trackingTableName)
     {
-      var trakingColumns = new List<DbSyncColumnDescription>();
+      var trackingColumns = new List<DbSyncColumnDescription>();
       List<string> syncColumns =
         new List<string> { "create_scope_local_id",
             "last_change_datetime",
@@ -649,10 +649,10 @@ namespace Devart.Data.Synchronization
       foreach (var column in GetTableColumns(trackingTableName))
       {
         if (!syncColumns.Contains(column.UnquotedName, StringComparer.InvariantCultureIgnoreCase))
-          trakingColumns.Add(column);
+          trackingColumns.Add(column);
       }
 
-      return trakingColumns;
+      return trackingColumns;
     }
 
     /// <summary>
@@ -1520,11 +1520,11 @@ namespace Devart.Data.Synchronization
       #endregion
     }
 
-    protected virtual string GenerateTemplate(string tempalteName, string objectName, object parameters)
+    protected virtual string GenerateTemplate(string templateName, string objectName, object parameters)
     {
       // The object name is injected first under "Name", then the properties of the parameters
       // object are injected by their names.
-      return GetTemplate(tempalteName).InjectSingleValue("Name", objectName).Inject(parameters);
+      return GetTemplate(templateName).InjectSingleValue("Name", objectName).Inject(parameters);
     }
 
     protected string GetTemplate(string templateName)
@@ -1800,14 +1800,14 @@ namespace Devart.Data.Synchronization
       return string.Format("{0} {1}", filterParameter.ParameterName, filterParameter.DbType.ToString());
     }
 
-    protected string GetFilterParametersDefinition(IEnumerable<DbParameter> filterParameters, string seperator)
+    protected string GetFilterParametersDefinition(IEnumerable<DbParameter> filterParameters, string separator)
     {
       #region Code
       sb.Clear();
       foreach (var parameter in filterParameters)
       {
         if (sb.Length > 0)
-          sb.Append(seperator);
+          sb.Append(separator);
         sb.Append(GetFilterParameterDefinition(parameter));
       }
       return sb.ToString();

@@ -283,9 +283,9 @@ namespace Devart.Data.Synchronization
         result.Columns.Add(column);
       }
 
-      foreach (DbParameter paramter in FilterParameters)
+      foreach (DbParameter parameter in FilterParameters)
       {
-        result.FilterParameters.Add(new SyncProviderFilterParameter(paramter));
+        result.FilterParameters.Add(new SyncProviderFilterParameter(parameter));
       }
        
       result.InsertTriggerName = this.syncConnection.GetObjectName(SyncObjectType.InsertTrigger, this.table.UnquotedLocalName, null, ObjectPrefix);
@@ -331,7 +331,7 @@ namespace Devart.Data.Synchronization
     /// For each object type, decides whether to create and whether to drop first. With Skip neither
     /// happens, but the skip message is still logged.
     /// </summary>
-    internal void CreateSyncObjects(SyncObjectType[] syncObjects, DbSyncCreationOption creationOpetion, bool recreate, SyncProviderAdapterConfiguration adapterConfiguration, TableTemplateParameters parameters) {
+    internal void CreateSyncObjects(SyncObjectType[] syncObjects, DbSyncCreationOption creationOption, bool recreate, SyncProviderAdapterConfiguration adapterConfiguration, TableTemplateParameters parameters) {
       foreach (var objectType in syncObjects) {
         var objectName = adapterConfiguration.GetNameForObjectType(objectType);
         var objectName2 = Enum.GetName(typeof(SyncObjectType), objectType);
@@ -342,11 +342,11 @@ namespace Devart.Data.Synchronization
 
         // Existence is queried only when it can change the decision, which saves a lookup per
         // object under Create without recreate.
-        if (creationOpetion == DbSyncCreationOption.CreateOrUseExisting || recreate) {
+        if (creationOption == DbSyncCreationOption.CreateOrUseExisting || recreate) {
           exists = this.syncConnection.ObjectExists(objectType, objectName);
         }
                 
-        switch (creationOpetion) {
+        switch (creationOption) {
         case DbSyncCreationOption.Create:
           create = true;
           // recreate forces a drop before creation, so the object is rebuilt with the current
@@ -387,7 +387,7 @@ namespace Devart.Data.Synchronization
     /// CreateOrUseExisting, never for Skip. Object types other than table, trigger or procedure
     /// throw.
     /// </summary>
-    internal bool NeedCreateObject(string name, DatabaseObjectType objectType, DbSyncCreationOption creationOpetion) {
+    internal bool NeedCreateObject(string name, DatabaseObjectType objectType, DbSyncCreationOption creationOption) {
       string objectName = Enum.GetName(typeof(DatabaseObjectType), objectType);
 
       Func<string, bool> exists = null;
@@ -399,7 +399,7 @@ namespace Devart.Data.Synchronization
       }
 
       bool create = false;
-      switch (creationOpetion) {
+      switch (creationOption) {
       case DbSyncCreationOption.Create:
         create = true;
         break;
@@ -474,11 +474,11 @@ namespace Devart.Data.Synchronization
         else if (FilterColumns.Count > 0)
         {
           // If filter changed, new filter columns are added to the tracking table and populated
-          List<string> trackignTableColumns = Enumerable.ToList<string>(Enumerable.Select<DbSyncColumnDescription, string>(syncConnection.GetTrackingTableColumns(adapterConfiguration.TrackingTableName), c => c.UnquotedName));
+          List<string> trackingTableColumns = Enumerable.ToList<string>(Enumerable.Select<DbSyncColumnDescription, string>(syncConnection.GetTrackingTableColumns(adapterConfiguration.TrackingTableName), c => c.UnquotedName));
 
           // Only filter columns the existing tracking table lacks are added, compared by unquoted
           // name with the connection's comparer.
-          var newTrackingTableColumns = Enumerable.ToList<DbSyncColumnDescription>(Enumerable.Where<DbSyncColumnDescription>(FilterColumns, c => !Enumerable.Contains<string>(trackignTableColumns, c.UnquotedName, syncConnection.StringComparator())));
+          var newTrackingTableColumns = Enumerable.ToList<DbSyncColumnDescription>(Enumerable.Where<DbSyncColumnDescription>(FilterColumns, c => !Enumerable.Contains<string>(trackingTableColumns, c.UnquotedName, syncConnection.StringComparator())));
           if (Enumerable.Count<DbSyncColumnDescription>(newTrackingTableColumns) > 0)
           {
             SyncTracer.Info("Filter columns '{0}' needs to be added to triggers and side table", string.Join(", ", newTrackingTableColumns.ConvertAll(c => c.UnquotedName).ToArray()));
