@@ -334,7 +334,7 @@ namespace Devart.Data.Synchronization
     internal void CreateSyncObjects(SyncObjectType[] syncObjects, DbSyncCreationOption creationOption, bool recreate, SyncProviderAdapterConfiguration adapterConfiguration, TableTemplateParameters parameters) {
       foreach (var objectType in syncObjects) {
         var objectName = adapterConfiguration.GetNameForObjectType(objectType);
-        var objectName2 = Enum.GetName(typeof(SyncObjectType), objectType);
+        var objectTypeName = Enum.GetName(typeof(SyncObjectType), objectType);
 
         bool drop = false;
         bool create = false;
@@ -372,11 +372,11 @@ namespace Devart.Data.Synchronization
         }
 
         if (create) {
-          SyncTracer.Info("Creating {1} '{0}' as it does not exist", objectName, objectName2);
+          SyncTracer.Info("Creating {1} '{0}' as it does not exist", objectName, objectTypeName);
           this.syncConnection.CreateObject(objectType, objectName, parameters);
         }
         else {
-          SyncTracer.Info("Skipping creation of {1} '{0}' since it already exists", objectName, objectName2);
+          SyncTracer.Info("Skipping creation of {1} '{0}' since it already exists", objectName, objectTypeName);
         }
 
       }
@@ -388,7 +388,7 @@ namespace Devart.Data.Synchronization
     /// throw.
     /// </summary>
     internal bool NeedCreateObject(string name, DatabaseObjectType objectType, DbSyncCreationOption creationOption) {
-      string objectName = Enum.GetName(typeof(DatabaseObjectType), objectType);
+      string objectTypeName = Enum.GetName(typeof(DatabaseObjectType), objectType);
 
       Func<string, bool> exists = null;
       switch (objectType) {
@@ -409,10 +409,10 @@ namespace Devart.Data.Synchronization
       }
 
       if (create) {
-        SyncTracer.Info("Creating {1} '{0}' as it does not exist", name, objectName);
+        SyncTracer.Info("Creating {1} '{0}' as it does not exist", name, objectTypeName);
       }
       else {
-        SyncTracer.Info("Skipping creation of {1} '{0}' since it already exists", name, objectName);
+        SyncTracer.Info("Skipping creation of {1} '{0}' since it already exists", name, objectTypeName);
       }
 
       return create;
