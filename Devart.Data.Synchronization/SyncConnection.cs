@@ -356,7 +356,7 @@ namespace Devart.Data.Synchronization
       // Recording is switched off while the version is read, so the schema lookup runs against the
       // database instead of being appended to the script. The previous recording state is put back
       // before returning.
-      bool recChanges = IsScriptRecording;
+      bool wasScriptRecording = IsScriptRecording;
       IsScriptRecording = false;
       var schemaInfo = GetSyncSchemaInfo();
       if(throwWhenNotProvisioned && !schemaInfo.IsProvisioned)
@@ -370,7 +370,7 @@ namespace Devart.Data.Synchronization
         SyncTracer.Error(string.Format("The Sync Framework runtime version ({0}) does not match the provisioned schema version ({1})", currentVersion, schemaInfo));
         throw new DbVersionException(string.Format("The Sync Framework runtime version ({0}) does not match the provisioned schema version ({1})", currentVersion, schemaInfo));
       }
-      IsScriptRecording = recChanges;
+      IsScriptRecording = wasScriptRecording;
       return schemaInfo;
     }
 
@@ -581,7 +581,7 @@ namespace Devart.Data.Synchronization
       #endregion
     }
 
-    public void ExecuteCommandWithParams(string commandText, DbParameter[] coll)
+    public void ExecuteCommandWithParams(string commandText, DbParameter[] parameters)
     {
       #region Code
 
@@ -591,7 +591,7 @@ namespace Devart.Data.Synchronization
         var dbCmd = DbConnection.CreateCommand();
         dbCmd.CommandTimeout = CommandTimeout;
         dbCmd.CommandText = commandText;
-        dbCmd.Parameters.AddRange(coll);
+        dbCmd.Parameters.AddRange(parameters);
         dbCmd.ExecuteNonQuery();
       }
       finally
@@ -662,7 +662,7 @@ namespace Devart.Data.Synchronization
     /// <returns></returns>
     public List<DbSyncColumnDescription> GetTableColumns(string name)
     {
-      var cc = new List<DbSyncColumnDescription>();
+      var columns = new List<DbSyncColumnDescription>();
       // Primary keys are fetched once per table and matched by unquoted name with
       // StringComparator, which is case-sensitive unless a subclass overrides it.
       var pkColl = GetPrimaryKeys(name);
@@ -672,10 +672,10 @@ namespace Devart.Data.Synchronization
         var c = new DbSyncColumnDescription();
         FillColumn(c, colDesc, name);
         c.IsPrimaryKey = pkColl.Contains(c.UnquotedName, StringComparator());
-        cc.Add(c);
+        columns.Add(c);
       }
 
-      return cc;
+      return columns;
     }
 
     protected virtual DataTable GetSchemaColumns(string name)
