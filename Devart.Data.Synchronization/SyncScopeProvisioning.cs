@@ -482,13 +482,13 @@ namespace Devart.Data.Synchronization
                     syncConnection.CreateStoreObjects();
                 }
 
-                Guid scopeConfig = templateConfigId;
+                Guid configId = templateConfigId;
 
                 // Guard against null template ids, just in case
-                if (scopeConfig == Guid.Empty)
+                if (configId == Guid.Empty)
                 {
-                    scopeConfig = Guid.NewGuid();
-                    syncConnection.AddScopeConfigEntry(scopeConfig, SyncUtils.SerializeObject(GetProviderConfig()));
+                    configId = Guid.NewGuid();
+                    syncConnection.AddScopeConfigEntry(configId, SyncUtils.SerializeObject(GetProviderConfig()));
                 }
 
                 switch (provisioningType)
@@ -499,27 +499,27 @@ namespace Devart.Data.Synchronization
                         // written, so a rejected value also undoes that entry.
                         CheckScopeParameters();
 
-                        SyncProviderScopeParameters paramResolver = GetParameterDescription();
+                        SyncProviderScopeParameters scopeParameters = GetParameterDescription();
                         
                         // A parameters entry is written only when at least one table has filter
                         // parameters; scopes built from a description always reach here with none,
                         // as CheckScopeParameters rejects them otherwise.
-                        if (paramResolver.AdapterParameters.Count > 0)
+                        if (scopeParameters.AdapterParameters.Count > 0)
                         {
-                            TraceParameters(paramResolver);
+                            TraceParameters(scopeParameters);
                             // The description is built a second time here rather than reusing
-                            // paramResolver; both come from the same tables.
+                            // scopeParameters; both come from the same tables.
                             syncConnection.AddScopeParametersEntry(scopeName, SyncUtils.SerializeObject(GetParameterDescription()));
                         }
 
-                        syncConnection.AddScopeEntry(Guid.NewGuid(), scopeName, scopeConfig, userComment);
+                        syncConnection.AddScopeEntry(Guid.NewGuid(), scopeName, configId, userComment);
                         break;
 
                     case SyncScopeProvisioningType.Template:
 
                         CheckTemplateParameters();
 
-                        syncConnection.AddScopeTemplateEntry(scopeName, scopeConfig, userComment);
+                        syncConnection.AddScopeTemplateEntry(scopeName, configId, userComment);
                         break;
                 }
 
@@ -532,7 +532,7 @@ namespace Devart.Data.Synchronization
 
                 // The status is set last, just before commit, so it is only ever recorded together
                 // with every object it describes.
-                syncConnection.UpdateScopeStatus(scopeConfig, 'C');
+                syncConnection.UpdateScopeStatus(configId, 'C');
 
                 // Both the commit and the rollback are guarded against a null transaction.
                 if (trans != null)
