@@ -271,8 +271,7 @@ namespace Devart.Data.Synchronization
       // Per-table objects are named from the prefix, table name and type template, with length
       // truncation. The prefix is therefore already part of the result, and null is passed as the
       // prefix below so it is not added twice.
-      var ts = TruncateLongName(objectPrefix, tableName, GetNameTemplate(syncObjectType));
-      return GetObjectName(objectSchema, null, ts);
+      return GetObjectName(objectSchema, null, TruncateLongName(objectPrefix, tableName, GetNameTemplate(syncObjectType)));
     }
 
     /// <summary>

@@ -363,8 +363,7 @@ namespace Devart.Data.Synchronization
           var localTableName = LocalName;
           string triggerOn = string.Empty;
           if (SyncObjectTypeUtils.GetSyncObjectDatabaseType(objectType) == DatabaseObjectType.Trigger) {
-            var localParentTableName = adapterConfiguration.GetNameForObjectType(SyncObjectType.Table);
-            triggerOn = localParentTableName;
+            triggerOn = adapterConfiguration.GetNameForObjectType(SyncObjectType.Table);
           }
           // The drop goes through DropTrigger for every object type; triggerOn is computed but not
           // passed.
